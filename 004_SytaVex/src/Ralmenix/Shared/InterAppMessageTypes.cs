@@ -1,0 +1,22 @@
+namespace Ralmenix.Shared;
+
+/// <summary>
+/// These strings are the message type names sent between apps. Changing one breaks every app that
+/// still sends or handles the old value.
+/// </summary>
+internal static class InterAppMessageTypes
+{
+    public const string AppStartup = "app.startup";
+    public const string AppFocusRequest = "app.focus.request";
+    public const string AppPrepareRequest = "app.prepare.request";
+    public const string AppPrepareResult = "app.prepare.result";
+    public const string AppShutdownRequest = "app.shutdown.request";
+    public const string AppBridgeCall = "app.bridge.call";
+    public const string AppBridgeResult = "app.bridge.result";
+    public const string AppConsoleLog = "app.console.log";
+    public const string AppEnvironmentReloaded = "app.environment.reloaded";
+    public const string ScannerInput = "app.scanner.input";
+    public const string NfcInput = "app.nfc.input";
+    public const string LaserInput = "app.laser.input";
+    public const string VisionGroupResult = "app.vision.group.result";
+}
