@@ -618,7 +618,7 @@ public partial class MainWindow : Window
 
             // While a group is in progress only successes are merged, so a later failed frame
             // never overwrites an ROI that already read.
-            foreach (var pair in update.CurrentResults.Where(pair => pair.Value.Success))
+            foreach (var pair in update.CurrentResults.Where(pair => update.State == ZVisionConveyorGroupState.ReadingGroup && pair.Value.Success))
             {
                 latestQrResults[pair.Key] = pair.Value;
             }

@@ -194,6 +194,27 @@ internal sealed class ZVisionCameraSettingsService
     }
 
     /// <summary>
+    /// Lists the Gigelink cameras the SDK finds. A failing search yields no devices and its message
+    /// as the status, so the caller never sees an exception.
+    /// </summary>
+    internal static ZVisionGigelinkDiscoveryResult GetGigelinkDiscovery(bool refresh)
+    {
+        try
+        {
+            var devices = Gigelink.GigelinkCameraList.Discover()
+                .Select(device => new ZVisionGigelinkDeviceInfo(device.Key, device.DisplayName, device.ModelName, device.SerialNumber, device.UserId))
+                .ToList();
+            return new ZVisionGigelinkDiscoveryResult(
+                devices,
+                devices.Count == 0 ? "Gigelink 카메라를 찾지 못했습니다." : $"Gigelink 카메라 {devices.Count}대 검색됨");
+        }
+        catch (Exception ex)
+        {
+            return new ZVisionGigelinkDiscoveryResult([], $"Gigelink 카메라 검색 실패: {ex.Message}");
+        }
+    }
+
+    /// <summary>
     /// Blank values never match, so two options with empty IDs are not treated as the same device.
     /// The comparison is trimmed and case-insensitive.
     /// </summary>
@@ -333,3 +354,14 @@ internal sealed class CameraSelectionOption
 internal sealed record CameraSelectionOptionsResult(
     IReadOnlyList<CameraSelectionOption> Options,
     string GigelinkStatus);
+
+internal sealed record ZVisionGigelinkDeviceInfo(
+    string DeviceKey,
+    string DisplayName,
+    string ModelName,
+    string SerialNumber,
+    string DeviceUserId);
+
+internal sealed record ZVisionGigelinkDiscoveryResult(
+    IReadOnlyList<ZVisionGigelinkDeviceInfo> Devices,
+    string? StatusMessage);

@@ -45,3 +45,28 @@ internal sealed record SytaVexMarkingValue(
 {
     public static SytaVexMarkingValue Empty { get; } = new(string.Empty, 0, string.Empty, string.Empty);
 }
+
+/// <summary>
+/// Start values taken from DalraRa's laser runtime context.
+/// </summary>
+internal sealed record SytaVexStartupValue(string BaseNumber, int Sequence);
+
+internal static class SytaVexStartupValueResolver
+{
+    /// <summary>
+    /// DalraRa's serial is serialHead followed by nextStartNo padded to digits. SytaVex always
+    /// writes four sequence digits, so any other width is refused.
+    /// </summary>
+    public static bool TryResolve(string serialHead, int nextStartNo, int digits, out SytaVexStartupValue value)
+    {
+        if (digits == 4 &&
+            SytaVexMarkingNumber.TryCreate(serialHead, nextStartNo.ToString(), out var markingValue, out _))
+        {
+            value = new SytaVexStartupValue(markingValue.BaseNumber, markingValue.Sequence);
+            return true;
+        }
+
+        value = new SytaVexStartupValue(string.Empty, 0);
+        return false;
+    }
+}

@@ -23,6 +23,12 @@ internal sealed record SytaVexRuntimeState(
         new(string.Empty, 1, string.Empty, string.Empty, string.Empty, string.Empty);
 }
 
+internal sealed record SytaVexHistoryItem(
+    long HistoryId,
+    string MarkingNumber,
+    string MarkedAt,
+    string LaserIdentifier);
+
 /// <summary>
 /// Every public method opens and disposes its own connection, so no connection or transaction
 /// outlives a call.

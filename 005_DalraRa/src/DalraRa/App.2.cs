@@ -46,12 +46,5 @@ namespace DalraRa
             string TargetKey,
             string TargetDetail,
             bool IsEnabled);
-
-        private sealed partial record ServiceAutoStartEvaluation(
-            string Identity,
-            string TransportLabel,
-            string Title,
-            bool IsRunnable,
-            string Message);
     }
 }

@@ -46,7 +46,7 @@ namespace DalraRa
         /// "sitecode" would leave these null. IsEnabled and IsDeveloperDevice default to false when
         /// absent, so a device with missing flags reads as disabled.
         /// </summary>
-        private sealed record AppSettingsAppPayload(
+        private sealed partial record AppSettingsAppPayload(
             string? Uuid,
             [property: JsonPropertyName("web_mode")] string? WebMode,
             string? Platform,

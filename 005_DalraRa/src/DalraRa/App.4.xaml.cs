@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using Microsoft.Win32;
-using DalraRa.FeatureWindow;
-using DalraRa.RemoteServices;
 
 namespace DalraRa
 {
@@ -13,17 +11,6 @@ namespace DalraRa
     /// </summary>
     public partial class App : Application
     {
-        /// <summary>
-        /// Outcome of the start-up configuration fetch. IsNotFound and ErrorMessage are separate
-        /// fields, so a not-found reply can be told apart from other failures.
-        /// </summary>
-        private sealed record AppBootstrapFetchResult
-        {
-            public AppBootstrapApiResponse? Payload { get; init; }
-            public bool IsNotFound { get; init; }
-            public string? ErrorMessage { get; init; }
-        }
-
         /// <summary>
         /// Properties without JsonPropertyName bind by their own name under the serializer options
         /// in use. Nullable annotations are not enforced when reading, so a missing non-nullable

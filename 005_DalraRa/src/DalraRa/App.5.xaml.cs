@@ -8,19 +8,6 @@ namespace DalraRa;
 public partial class App : System.Windows.Application
 {
     /// <summary>
-    /// Only the two timestamps have fixed snake_case JSON names. FieldName and FieldValue follow
-    /// whatever naming the serializer options apply, so they can differ from field_name and
-    /// field_value in the alias record.
-    /// </summary>
-    private sealed record AppSettingsSiteValuePayload(
-        int Id,
-        string Sitecode,
-        string FieldName,
-        string FieldValue,
-        [property: JsonPropertyName("created_at")] string CreatedAt,
-        [property: JsonPropertyName("updated_at")] string UpdatedAt);
-
-    /// <summary>
     /// Every property except Id and Sitecode has a fixed snake_case JSON name. Timestamps stay
     /// strings, so their text passes through without date parsing.
     /// </summary>
@@ -46,23 +33,4 @@ public partial class App : System.Windows.Application
         IReadOnlyList<AppMesMappingSnapshot> MesMappings,
         int ConfigVersion,
         IReadOnlyList<AppServiceAutoStartTargetSnapshot> ServiceAutoStartTargets);
-
-    internal sealed record AppMesMappingSnapshot(
-        long Id,
-        string MesUuid,
-        string ClientUuid,
-        string Sitecode,
-        string DeviceName,
-        string FactoryCode,
-        string FactoryCodeAliasName,
-        int LocationIdx,
-        string LocationIdxAliasName,
-        int LineIdx,
-        string LineIdxAliasName,
-        int ProcessIdx,
-        string ProcessIdxAliasName,
-        int FacilityIdx,
-        string FacilityIdxAliasName,
-        bool IsPrimary,
-        int SortOrder);
 }

@@ -70,7 +70,7 @@ public partial class App : Application
     /// Internal result of a local save, echoing the stored row's id, position and resulting config
     /// version.
     /// </summary>
-    private sealed record AppMesMappingLocalSaveResult(
+    private sealed partial record AppMesMappingLocalSaveResult(
         bool IsSuccess,
         string Message,
         long MappingId,

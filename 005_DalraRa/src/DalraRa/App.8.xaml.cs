@@ -3,15 +3,6 @@ using System.Windows;
 namespace DalraRa;
 public partial class App : Application
 {
-    internal sealed partial record WebSocketClientSnapshot(
-        string ClientKey,
-        string OwnerApp,
-        string MesUuid,
-        string WebSocketUrl,
-        bool IsEnabled,
-        int SortOrder,
-        bool ServiceAutoStart);
-
     /// <summary>
     /// Serial settings are kept as strings, so a snapshot can hold values that are not valid
     /// numbers; parse them before opening a port. ServiceAutoStart defaults to false when omitted.

@@ -6,8 +6,6 @@ using System.Text.Encodings.Web;
 using System.Threading.Channels;
 using System.Windows;
 using Microsoft.Data.Sqlite;
-using DalraRa.Constant;
-using DalraRa.Exceptions;
 
 namespace DalraRa
 {

@@ -6,7 +6,97 @@ namespace DalraRa;
 
 public partial class App : Application
 {
-    private sealed partial record RelayResolvedSocketRoute
+    private static readonly TimeSpan ShutdownAsyncDisposeWaitTimeout = TimeSpan.FromMilliseconds(300);
+    private InterAppNamedPipeService? pipe;
+    private DalraRaHub? hub;
+    private DalraRaRelayClientRuntime? relay;
+    private RawInputScannerHost? scanner;
+
+    /// <summary>
+    /// Starts the hub: the device id of local.db, the "dalrara" pipe, the relay sockets (whose
+    /// vision bridge forwards ZVision's group results), the raw-input scanner host and the
+    /// one-time Modbus auto-start reads. No window is opened.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var store = new LocalAppConfigStore();
+        var deviceUuid = store.GetOrCreateUppercaseUuid("device_uuid");
+
+        var pipeService = new InterAppNamedPipeService("dalrara", deviceUuid);
+        pipe = pipeService;
+        hub = new DalraRaHub(store, deviceUuid, message => pipeService.TrySendAsync(message));
+        pipeService.MessageReceived += Pipe_MessageReceived;
+        pipeService.Start();
+
+        relay = new DalraRaRelayClientRuntime(
+            hub.BuildRelayRegistration,
+            hub.ResolveRelaySocketAsync,
+            hub.ForwardLaserMarkedAsync,
+            hub.LogNotifyAsync,
+            hub.Log,
+            () => store.TryGetConfig("user_agent") ?? string.Empty);
+        _ = relay.RefreshAsync(hub.ReadRelaySettings());
+
+        scanner = new RawInputScannerHost(Dispatcher);
+        scanner.ScanReceived += Scanner_ScanReceived;
+        scanner.Start();
+
+        _ = hub.ReadAutoStartModbusAsync();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (scanner is not null)
+        {
+            scanner.ScanReceived -= Scanner_ScanReceived;
+            scanner.Dispose();
+        }
+
+        if (pipe is not null)
+        {
+            pipe.MessageReceived -= Pipe_MessageReceived;
+        }
+
+        // Each dispose is waited for at most 300 ms, so a stuck socket or pipe cannot hold up exit.
+        WaitForShutdown(relay?.DisposeAsync().AsTask());
+        WaitForShutdown(pipe?.DisposeAsync().AsTask());
+        base.OnExit(e);
+    }
+
+    private static void WaitForShutdown(Task? task)
+    {
+        try
+        {
+            task?.Wait(ShutdownAsyncDisposeWaitTimeout);
+        }
+        catch (AggregateException)
+        {
+        }
+    }
+
+    private void Pipe_MessageReceived(object? sender, InterAppMessageReceivedEventArgs e)
+    {
+        hub?.HandleMessage(e.Message);
+    }
+
+    private void Scanner_ScanReceived(object? sender, RawInputScanReceivedEventArgs e)
+    {
+        hub?.ForwardScan(e.Value, e.DeviceName);
+    }
+
+    private sealed partial record RelayResolvedSocketRoute(
+        string NodeUrl,
+        string AccessToken,
+        string Mode,
+        string NodeName,
+        string NodeRole,
+        string RequestedNodeName,
+        string RequestedNodeUrl,
+        string RouteStatus,
+        string FallbackReason,
+        string TargetNodeStatus,
+        string TargetNodeCheckedAt)
     {
         /// <summary>
         /// Lets callers unpack a resolved route positionally; the out parameters follow the order

@@ -1,6 +1,7 @@
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Text;
+using Ralmenix.Shared;
 
 namespace DalraRa;
 
@@ -315,7 +316,7 @@ internal sealed class LaserTransportSession : IDisposable
             .Replace("\x03", "<ETX>", StringComparison.Ordinal);
     }
 
-    private static string NormalizeCommandIntermediateResponse(
+    internal static string NormalizeCommandIntermediateResponse(
         string responseText)
     {
         if (string.IsNullOrWhiteSpace(responseText))
@@ -356,6 +357,103 @@ internal sealed class LaserTransportSession : IDisposable
         }
 
         return -1;
+    }
+
+    public static async Task<LaserTransportSession> ConnectTcpAsync(
+        LaserTransportRouteResolution route,
+        string ip,
+        int port,
+        CancellationToken cancellationToken)
+    {
+        var client = new TcpClient();
+        try
+        {
+            await client.ConnectAsync(ip, port, cancellationToken);
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
+
+        return new LaserTransportSession(route, client, client.GetStream());
+    }
+
+    /// <summary>
+    /// Opens the port named by a stored serial entry. Parity is read by name ("none", "even", ...),
+    /// stop bits "1", "1.5" or "2", and the read and write timeouts are in milliseconds.
+    /// </summary>
+    public static LaserTransportSession OpenSerial(
+        LaserTransportRouteResolution route,
+        LocalSerialFeatureEntry entry)
+    {
+        var serialPort = new SerialPort(
+            entry.ComPort,
+            int.Parse(entry.Baudrate),
+            Enum.Parse<Parity>(entry.Parity, ignoreCase: true),
+            int.Parse(entry.DataBits),
+            entry.StopBits.Trim() switch
+            {
+                "1.5" => StopBits.OnePointFive,
+                "2" => StopBits.Two,
+                _ => StopBits.One
+            })
+        {
+            ReadTimeout = int.Parse(entry.ReadTimeout),
+            WriteTimeout = int.Parse(entry.WriteTimeout)
+        };
+        serialPort.Open();
+        return new LaserTransportSession(route, serialPort);
+    }
+
+    public async Task WriteAsync(string frameText, CancellationToken cancellationToken)
+    {
+        System.IO.Stream target = Stream != null ? Stream : SerialPort!.BaseStream;
+        await target.WriteAsync(Encoding.ASCII.GetBytes(frameText), cancellationToken);
+        await target.FlushAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Feeds every received chunk to the pending buffer and hands each complete reply to
+    /// onResponse, until the link closes (0 bytes), fails or is cancelled. A serial read that only
+    /// timed out keeps the loop going.
+    /// </summary>
+    public async Task RunReceiveLoopAsync(Action<string> onResponse, CancellationToken cancellationToken)
+    {
+        byte[] buffer = new byte[1024];
+        string source = Stream != null ? "TCP" : "SERIAL";
+        try
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                int count;
+                try
+                {
+                    count = Stream != null
+                        ? await Stream.ReadAsync(buffer, cancellationToken)
+                        : await Task.Run(() => SerialPort!.Read(buffer, 0, buffer.Length), cancellationToken);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+
+                if (count == 0)
+                {
+                    return;
+                }
+
+                AppendPendingResponseBytes(buffer, count, source);
+                while (TryDequeuePendingResponse(out string responseText))
+                {
+                    onResponse(responseText);
+                }
+            }
+        }
+        catch (Exception exception) when (exception is System.IO.IOException or ObjectDisposedException or OperationCanceledException or InvalidOperationException)
+        {
+            // The link was closed or failed; the caller treats the end of the loop as disconnected.
+        }
     }
 
     public void Dispose()

@@ -52,6 +52,10 @@ public partial class App : Application
         string DeviceKind,
         string ReaderMode);
 
+    /// <summary>
+    /// Outcome of the start-up configuration fetch. IsNotFound and ErrorMessage are separate
+    /// fields, so a not-found reply can be told apart from other failures.
+    /// </summary>
     private sealed partial record AppBootstrapFetchResult(
         AppBootstrapApiResponse? Payload,
         bool IsNotFound,

@@ -74,5 +74,4 @@ public partial class App : Application
     /// </summary>
     internal sealed record TcpClientSettingsSnapshot(IReadOnlyList<TcpClientSnapshot> Settings);
     internal sealed record WebSocketSettingsSnapshot(IReadOnlyList<WebSocketClientSnapshot> Settings);
-    internal sealed record SerialSettingsSnapshot(IReadOnlyList<SerialFeatureSnapshot> Settings);
 }

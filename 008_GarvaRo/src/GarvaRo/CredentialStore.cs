@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using System.Text;
@@ -21,11 +22,12 @@ internal sealed class CredentialStore
     /// <summary>
     /// The native SQLite provider must be registered before any SqliteConnection opens. Setting
     /// initializeIfExists to false skips schema setup even when the file exists, so setup waits
-    /// until first use.
+    /// until first use. The store always opens the shared local.db and writes no log, so
+    /// useAgentDatabase and enableDebugLogging change nothing.
     /// </summary>
-    public CredentialStore(bool initializeIfExists = true)
+    public CredentialStore(bool initializeIfExists = true, bool useAgentDatabase = true, bool enableDebugLogging = false)
     {
-        SqliteProvider.Setup("e_sqlite3", new NativeLibraryAdapter("e_sqlite3"));
+        SqliteProvider.Setup("e_sqlite3", new SharedNativeLibraryAdapter("e_sqlite3"));
         SqliteRaw.SetProvider(new SqliteProvider());
         databasePath = WindowsAppStoragePaths.ResolveDatabasePath(DatabaseFileName);
         connectionString = new SqliteConnectionStringBuilder
@@ -959,3 +961,9 @@ internal sealed class CredentialStore
         return ex.SqliteErrorCode == 5 || ex.SqliteErrorCode == 6;
     }
 }
+
+internal sealed record SavedCredential(string Host, string Username, string Password);
+
+internal sealed record GarvaRoBookmark(long Id, string Title, string Url, int SortOrder, string CreatedAt, string UpdatedAt, int VisitCount);
+
+internal sealed record LegacySavedCredentialRow(string Host, string EncryptedUsername, string EncryptedPassword, string UpdatedAt);

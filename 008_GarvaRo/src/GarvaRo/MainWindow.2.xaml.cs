@@ -391,7 +391,7 @@ public partial class MainWindow : Window
             // An open search is re-run so the find results refer to the newly active page.
             if (BrowserFindPanel.Visibility == Visibility.Visible && !string.IsNullOrWhiteSpace(BrowserFindTextBox.Text))
             {
-                BeginBrowserFind(findNext: true, moveBackward: false);
+                BeginBrowserFind(forward: true, findNext: false);
             }
         });
 
@@ -830,7 +830,7 @@ public partial class MainWindow : Window
         }
 
         // A JSON "null" result deserializes to null and maps to the fallback failure.
-        return JsonSerializer.Deserialize<ScriptOperationResult>(resultJson) ?? new ScriptOperationResult(false, fallbackMessage);
+        return JsonSerializer.Deserialize<ScriptOperationResult>(resultJson, JsonOptions) ?? new ScriptOperationResult(false, fallbackMessage);
     }
 
     private static string FormatBridgePayloadForLog(string payloadJson)

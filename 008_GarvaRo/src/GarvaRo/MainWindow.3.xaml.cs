@@ -283,7 +283,7 @@ namespace GarvaRo
         /// Path data is drawn on a fixed 24x24 grid, and the Viewbox scales it to the requested
         /// size. At 16x16 everything scales by 2/3, so the 2.2 stroke renders at about 1.47.
         /// </summary>
-        internal static FrameworkElement CreateStrokeIcon(double width, double height, params string[] paths)
+        internal static FrameworkElement CreateIcon(double width, double height, params string[] paths)
         {
             var canvas = new Canvas
             {
@@ -412,7 +412,6 @@ namespace GarvaRo
         {
             var chromeVisibility = isDebugChromeVisible ? Visibility.Visible : Visibility.Collapsed;
             NavigationBar.Visibility = chromeVisibility;
-            ConsolePanel.Visibility = chromeVisibility;
             // Hiding the debug chrome does not hide the console panel. It shrinks to the manual
             // input height, and only the log box is collapsed.
             ConsolePanel.Height = isDebugChromeVisible

@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -5,7 +7,6 @@ namespace GarvaRo
 {
     public partial class MainWindow : Window
     {
-        private sealed partial record ConnectivityCheckResult(bool IsAvailable, int? StatusCode, string? ErrorMessage);
         /// <summary>
         /// Keeps the last check result together with the attempt count and whether startup checking
         /// was cancelled.
@@ -37,6 +38,39 @@ namespace GarvaRo
         private sealed record CredentialManagerMessage(string Type, string Host);
         private sealed record PdfDownloadRequestMessage(string Type, string Url, string FileName);
         private sealed record ScriptOperationResult(bool Success, string? Error);
-        private sealed partial record WindowPlacementConfig(double Left, double Top, double Width, double Height, string WindowState);
+        private enum StartupOverlayAction
+        {
+            None,
+            CheckAgain,
+            Exit,
+            Restart
+        }
+        private enum BrowserSecurityIndicatorState
+        {
+            Unlocked,
+            Locked,
+            Warning
+        }
+        /// <summary>
+        /// One RAWINPUTDEVICELIST entry as GetRawInputDeviceList fills it.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RawInputDeviceListEntry
+        {
+            public IntPtr DeviceHandle;
+            public uint DeviceType;
+        }
+        /// <summary>
+        /// The touch keyboard's COM host; ITipInvocation.Toggle shows or hides TabTip.
+        /// </summary>
+        [ComImport, Guid("4CE576FA-83DC-4F88-951C-9D0782B4E376")]
+        private class UIHostNoLaunch
+        {
+        }
+        [ComImport, Guid("37C994E7-432B-4834-A2F7-DCE1F13B834B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface ITipInvocation
+        {
+            void Toggle(IntPtr hwnd);
+        }
     }
 }

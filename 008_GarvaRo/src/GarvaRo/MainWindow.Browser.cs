@@ -748,7 +748,7 @@ public partial class MainWindow
             }
 
             var ownerWindow = ResolveDialogTargetWindow(sourceBrowser) ?? this;
-            var scanWindow = new NativeQrScanWindow
+            var scanWindow = new ZDocs.NativeQrScanWindow
             {
                 Title = BuildWindowTitle(QrScanWindowTitle),
                 Width = DefaultQrScanWidth,
@@ -786,7 +786,7 @@ public partial class MainWindow
         AppendLog("QRSCAN", "QR/Barcode 스캔 창을 열었습니다.", Brushes.LightGreen, false, true);
     }
 
-    private void QrScanWindow_ScanDetected(object? sender, NativeQrScanDetectedEventArgs e)
+    private void QrScanWindow_ScanDetected(object? sender, ZDocs.NativeQrScanDetectedEventArgs e)
     {
         _ = HandleSuccessfulQrScanAsync(e.Value, e.Format);
     }

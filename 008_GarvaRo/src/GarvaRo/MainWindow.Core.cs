@@ -126,7 +126,7 @@ public partial class MainWindow : Window
 
         // The scan events are detached so the closed window no longer holds this handler or
         // triggers a scan result.
-        if (sender is NativeQrScanWindow nativeQrScanWindow)
+        if (sender is ZDocs.NativeQrScanWindow nativeQrScanWindow)
         {
             nativeQrScanWindow.ScanDetected -= QrScanWindow_ScanDetected;
             nativeQrScanWindow.ScanCancelled -= QrScanWindow_ScanCancelled;
@@ -140,10 +140,9 @@ public partial class MainWindow : Window
 
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        await browser.InitializeAsync();
         ApplyBrowserAutomationSettingsToAllBrowsers();
         ApplyBuildConfigurationUi();
-        await RestoreBrowserUiStateAsync();
+        RestoreBrowserUiState();
         InitializeGlobalShortcutHandling();
         AppendLog("INFO", "WebView2 초기화가 완료되었습니다.", Brushes.White, false, false);
         await RunStartupSequenceAsync();
@@ -618,7 +617,7 @@ public partial class MainWindow : Window
     private static string? GetCurrentHost(string address)
     {
         return Uri.TryCreate(address, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.Host)
-            ? uri.Host
+            ? uri.Authority
             : null;
     }
 
@@ -718,6 +717,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        ApplyPreparedStartupContext(prepareResult.StartupContext);
         if (!HasFinalStartupSiteConfiguration())
         {
             await ShowStartupOverlayAsync(

@@ -200,14 +200,15 @@
           /// answer. It must be called on the dispatcher thread because it creates WPF windows and
           /// pushes a frame.
           /// </summary>
-          private static JsDialogResult ShowDialog(
+          internal static JsDialogResult ShowDialog(
               Window? owner,
               BrowserDialogType dialogType,
               string messageText,
               string defaultPromptText,
               string? titleText = null,
               string? secondaryButtonText = null,
-              Action? secondaryAction = null)
+              Action? secondaryAction = null,
+              string confirmButtonText = "확인")
           {
               var needsInput = dialogType == BrowserDialogType.Prompt;
               // Alerts show only the confirm button. Confirm and prompt also get a cancel button.
@@ -249,7 +250,7 @@
 
               var confirmButton = new Button
               {
-                  Content = "확인",
+                  Content = confirmButtonText,
                   Width = 96,
                   Height = 34,
                   Margin = new Thickness(0, 0, 10, 0),

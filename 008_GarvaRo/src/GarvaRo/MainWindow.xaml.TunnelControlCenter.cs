@@ -449,7 +449,7 @@ namespace GarvaRo
             {
                 CloseAddressSuggestions();
                 BookmarkPopup.IsOpen = false;
-                CloseBrowserFindPanel(restoreFocus: true);
+                CloseBrowserFindPanel(clearSelection: true);
                 _ = CloseQrScanWindowAsync();
                 MainShellRoot.IsEnabled = false;
                 MainShellRoot.IsHitTestVisible = false;

@@ -1,0 +1,191 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Ralmenix.Shared;
+
+namespace DalraRa;
+
+/// <summary>
+/// The hub work of DalraRa without WPF: answers the pipe messages of the other apps, feeds the
+/// relay runtime from local.db, routes scanner input and runs the Modbus auto-start reads.
+/// </summary>
+internal sealed partial class DalraRaHub
+{
+    private const string LocalAppId = "dalrara";
+    private readonly LocalAppConfigStore store;
+    private readonly string deviceUuid;
+    private readonly Func<InterAppMessage, Task<bool>> send;
+    private readonly DalraRaBarcodePrintService printService;
+
+    public DalraRaHub(LocalAppConfigStore store, string deviceUuid, Func<InterAppMessage, Task<bool>> send)
+    {
+        this.store = store;
+        this.deviceUuid = deviceUuid;
+        this.send = send;
+        printService = new DalraRaBarcodePrintService(store, deviceUuid);
+    }
+
+    public void Log(string category, string systemMessage, string userMessage)
+    {
+        Trace.WriteLine($"[{category}] {systemMessage}");
+    }
+
+    public void HandleMessage(InterAppMessage m)
+    {
+        switch (m.MessageType)
+        {
+            case InterAppMessageTypes.AppStartup:
+                Log("PIPE", $"앱 시작 알림을 받았습니다. FROM={m.FromAppId}", string.Empty);
+                break;
+            case InterAppMessageTypes.AppPrepareRequest:
+                var context = InterAppPrepareStartupContextPayload.Create(
+                    store.TryGetConfig("site_server_url"),
+                    store.TryGetConfig("web_mode"),
+                    store.TryGetConfig("is_developer_device") == "1");
+                _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppPrepareResult, InterAppPrepareResultPayload.Create(LocalAppId, true, "DalraRa 준비가 완료되었습니다.", context), m.MessageId);
+                break;
+            case InterAppMessageTypes.AppBridgeCall:
+                InterAppBridgeCallPayload? call;
+                try
+                {
+                    call = m.DeserializePayload<InterAppBridgeCallPayload>();
+                }
+                catch (JsonException exception)
+                {
+                    Log("PIPE", $"bridge 호출 payload를 해석하지 못했습니다. FROM={m.FromAppId}, MESSAGE={exception.Message}", string.Empty);
+                    break;
+                }
+
+                if (call is null)
+                {
+                    break;
+                }
+
+                if (call.Method == "barcodePrint")
+                {
+                    HandleBarcodePrint(m, call);
+                }
+                else
+                {
+                    HandleOtherBridgeCall(m, call);
+                }
+
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Every bridge method other than barcodePrint comes here (the laser methods are written in
+    /// their own file). Left unimplemented, such a call gets no reply.
+    /// </summary>
+    partial void HandleOtherBridgeCall(InterAppMessage request, InterAppBridgeCallPayload call);
+
+    public DalraRaRelayRegistrationSnapshot BuildRelayRegistration()
+    {
+        var mapping = store.GetAppMesMappings(deviceUuid).FirstOrDefault();
+        return new DalraRaRelayRegistrationSnapshot(
+            deviceUuid,
+            mapping?.Sitecode ?? string.Empty,
+            mapping?.FactoryCode ?? string.Empty,
+            mapping?.LocationIdx ?? 0,
+            mapping?.LineIdx ?? 0,
+            mapping?.ProcessIdx ?? 0,
+            "WINDOWS",
+            LocalAppId);
+    }
+
+    public IReadOnlyList<DalraRaRelaySocketSetting> ReadRelaySettings()
+    {
+        return store.GetWebSocketSettings(deviceUuid)
+            .Where(entry => entry.IsEnabled)
+            .Select(entry => new DalraRaRelaySocketSetting(entry.ClientKey, entry.WebSocketUrl, string.Empty))
+            .ToArray();
+    }
+
+    public Task<DalraRaRelaySocketSetting> ResolveRelaySocketAsync(string clientKey, CancellationToken cancellationToken)
+    {
+        var setting = ReadRelaySettings().FirstOrDefault(entry => string.Equals(entry.ClientKey, clientKey, StringComparison.OrdinalIgnoreCase));
+        return Task.FromResult(setting ?? new DalraRaRelaySocketSetting(clientKey, string.Empty, string.Empty));
+    }
+
+    public Task ForwardLaserMarkedAsync(DalraRaLaserMarkedRelayPayload payload)
+    {
+        return SendAsync("garvaro", InterAppMessageTypes.LaserInput, InterAppLaserInputPayload.Create(payload.SerialValue ?? string.Empty, "relay"));
+    }
+
+    public Task LogNotifyAsync(DalraRaNotifyRelayPayload payload)
+    {
+        Log("RELAY", $"릴레이 알림을 받았습니다. TITLE={payload.Title}, MESSAGE={payload.Message}", payload.Message ?? string.Empty);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Sends one finished scan to GarvaRo as scanner or NFC input, by the stored HID rule whose
+    /// VID and PID occur in the raw-input device path. Excluded devices, devices without a rule and
+    /// rules read directly over HID (hid_direct) send nothing.
+    /// </summary>
+    public void ForwardScan(string value, string deviceName)
+    {
+        var devicePath = (deviceName ?? string.Empty).ToUpperInvariant();
+        if (store.GetHidDeviceExcludeRules().Any(rule => rule.IsEnabled
+                && (string.IsNullOrWhiteSpace(rule.Vid) || devicePath.Contains("VID_" + rule.Vid, StringComparison.Ordinal))
+                && (string.IsNullOrWhiteSpace(rule.Pid) || devicePath.Contains("PID_" + rule.Pid, StringComparison.Ordinal))))
+        {
+            return;
+        }
+
+        var matchedRule = store.GetHidDeviceRules().FirstOrDefault(rule => rule.IsEnabled
+            && devicePath.Contains("VID_" + rule.Vid, StringComparison.Ordinal)
+            && devicePath.Contains("PID_" + rule.Pid, StringComparison.Ordinal));
+        if (matchedRule is null || matchedRule.ReaderMode != "rawinput")
+        {
+            return;
+        }
+
+        _ = matchedRule.DeviceKind == "nfc"
+            ? SendAsync("garvaro", InterAppMessageTypes.NfcInput, InterAppNfcInputPayload.Create(value, deviceName ?? string.Empty))
+            : SendAsync("garvaro", InterAppMessageTypes.ScannerInput, InterAppScannerInputPayload.Create(value, deviceName ?? string.Empty));
+    }
+
+    /// <summary>
+    /// Reads the stored tags once for each Modbus client marked for auto start and logs the result.
+    /// </summary>
+    public async Task ReadAutoStartModbusAsync()
+    {
+        foreach (var entry in store.GetModbusClientSettings(deviceUuid).Where(entry => entry.ServiceAutoStart))
+        {
+            var result = await DalraRaModbusClientRuntime.ReadConfiguredTagsAsync(entry, CancellationToken.None).ConfigureAwait(false);
+            var values = string.Join(", ", result.Values.Select(value => $"{value.TagName}@{value.Address}={value.Value}"));
+            Log("MODBUS", $"Modbus 자동시작 읽기 KEY={result.ClientKey}, SUCCESS={result.IsSuccess}, MESSAGE={result.Message}, VALUES={values}", result.Message);
+        }
+    }
+
+    private void HandleBarcodePrint(InterAppMessage request, InterAppBridgeCallPayload call)
+    {
+        var result = printService.HandleBridgeCall(call.PayloadJson);
+        if (!result.ShouldNotifyResult)
+        {
+            return;
+        }
+
+        var resultJson = JsonSerializer.Serialize(new
+        {
+            routeName = result.RouteName,
+            templateCode = result.TemplateCode,
+            resultMode = result.ResultMode,
+            commandCount = result.CommandCount,
+        });
+        _ = SendAsync(
+            request.FromAppId,
+            InterAppMessageTypes.AppBridgeResult,
+            InterAppBridgeResultPayload.Create("barcodePrint", result.IsSuccess, result.Message, result.ErrorCode, resultJson),
+            request.MessageId);
+    }
+
+    /// <summary>
+    /// Sends one pipe message from dalrara; replyTo is the message id being answered, if any.
+    /// </summary>
+    private Task<bool> SendAsync(string toAppId, string messageType, object payload, string? replyTo = null)
+    {
+        return send(InterAppMessage.Create(LocalAppId, toAppId, messageType, JsonSerializer.Serialize(payload), replyTo));
+    }
+}
