@@ -24,10 +24,7 @@ using System.Windows.Ink;
 using Microsoft.Win32;
 using Ralmenix.Shared;
 using GarvaRo.Browser;
-using GarvaRo.Browser.WebView2;
 using GarvaRo.BrowserInterop;
-using GarvaRo.Diagnostics;
-using GarvaRo.IpcMessages;
 
 namespace GarvaRo
 {

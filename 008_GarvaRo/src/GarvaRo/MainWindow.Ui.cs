@@ -172,7 +172,11 @@ public partial class MainWindow
 
     private static bool IsSslRelatedLoadError(BrowserErrorCode errorCode)
     {
-        return errorCode is not (BrowserErrorCode.None or BrowserErrorCode.Other);
+        return errorCode is BrowserErrorCode.CertificateCommonNameIsIncorrect
+            or BrowserErrorCode.CertificateExpired
+            or BrowserErrorCode.ClientCertificateContainsErrors
+            or BrowserErrorCode.CertificateRevoked
+            or BrowserErrorCode.CertificateIsInvalid;
     }
 
     private static (BrowserSecurityIndicatorState State, string Tooltip) ResolveAddressSecurityIndicatorState(string? address, BrowserErrorCode? errorCode = null)

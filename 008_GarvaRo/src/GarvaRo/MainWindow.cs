@@ -18,7 +18,6 @@
   using AForge.Video.DirectShow;
   using ZXing;
   using GarvaRo.BrowserInterop;
-  using GarvaRo.BrowserInterop.Internals;
   using GarvaRo.BrowserInterop.Handler;
   using Brushes = System.Windows.Media.Brushes;
   using Button = System.Windows.Controls.Button;

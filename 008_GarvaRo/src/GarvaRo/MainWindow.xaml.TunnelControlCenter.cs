@@ -14,7 +14,6 @@ using System.Windows.Media;
 using GarvaRo.Browser;
 using GarvaRo.BrowserInterop;
 using Ralmenix.Shared;
-using GarvaRo.Runtime;
 
 namespace GarvaRo
 {

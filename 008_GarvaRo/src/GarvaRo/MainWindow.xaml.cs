@@ -15,9 +15,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using GarvaRo.Browser;
 using WebView2Browser = GarvaRo.Browser.WebViewBrowser;
-using GarvaRo.Hosting;
-using GarvaRo.Services;
-using GarvaRo.Win32;
 using Ralmenix.Shared;
 
 namespace GarvaRo;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 using GarvaRo.Browser;
@@ -300,8 +301,8 @@ namespace GarvaRo.BrowserInterop
         {
             if (environmentTask == null)
             {
-                var arguments = new System.Collections.Generic.List<string>();
-                foreach (var argument in settings?.CommandLineArguments ?? new System.Collections.Generic.Dictionary<string, string>())
+                var arguments = new List<string>();
+                foreach (var argument in settings?.CommandLineArguments ?? new Dictionary<string, string>())
                 {
                     arguments.Add($"--{argument.Key}={argument.Value}");
                 }
@@ -311,7 +312,7 @@ namespace GarvaRo.BrowserInterop
                     arguments.Add("--accept-lang=" + settings.AcceptLanguageList);
                 }
 
-                var options = new CoreWebView2EnvironmentOptions(string.Join(" ", arguments), settings?.Locale ?? string.Empty);
+                var options = new CoreWebView2EnvironmentOptions(string.Join(" ", arguments), string.IsNullOrWhiteSpace(settings?.Locale) ? null : settings.Locale);
                 environmentTask = CoreWebView2Environment.CreateAsync(null, string.IsNullOrWhiteSpace(settings?.CachePath) ? null : settings.CachePath, options);
             }
 
