@@ -478,25 +478,7 @@ internal sealed class DalraRaLaserHub
     /// </summary>
     private static string ReadText(JsonElement args, string name)
     {
-        if (args.ValueKind != JsonValueKind.Object)
-        {
-            return string.Empty;
-        }
-
-        foreach (var property in args.EnumerateObject())
-        {
-            if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
-            {
-                return property.Value.ValueKind switch
-                {
-                    JsonValueKind.String => property.Value.GetString() ?? string.Empty,
-                    JsonValueKind.Number => property.Value.GetRawText(),
-                    _ => string.Empty,
-                };
-            }
-        }
-
-        return string.Empty;
+        return args.ValueKind == JsonValueKind.Object ? ProductLabelData.Read(args, name) : string.Empty;
     }
 
     private static int ReadNumber(JsonElement args, string name)

@@ -113,7 +113,7 @@ internal sealed record ProductLabelData(
         }
     }
 
-    private static string Read(JsonElement root, string name)
+    internal static string Read(JsonElement root, string name)
     {
         foreach (var property in root.EnumerateObject())
         {
