@@ -81,12 +81,6 @@ public sealed class VideoCaptureDevice
 
     public void Start()
     {
-        if (IsRunning)
-        {
-            return;
-        }
-
-        stopEvent.Reset();
         thread = new Thread(WorkerThread) { IsBackground = true, Name = "AForge stand-in capture" };
         thread.Start();
     }
@@ -130,7 +124,5 @@ public sealed class VideoCaptureDevice
             }
             while (!stopEvent.Wait(FrameInterval));
         }
-
-        PlayingFinished?.Invoke(this, ReasonToFinishPlaying.StoppedByUser);
     }
 }

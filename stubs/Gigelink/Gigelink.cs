@@ -60,12 +60,6 @@ public sealed class GigelinkCamera : IDisposable
 
     public void Start()
     {
-        if (thread is { IsAlive: true })
-        {
-            return;
-        }
-
-        stopEvent.Reset();
         thread = new Thread(WorkerThread) { IsBackground = true, Name = "Gigelink stand-in capture" };
         thread.Start();
     }

@@ -8,13 +8,14 @@ namespace DalraRa;
 /// The hub work of DalraRa without WPF: answers the pipe messages of the other apps, feeds the
 /// relay runtime from local.db, routes scanner input and runs the Modbus auto-start reads.
 /// </summary>
-internal sealed partial class DalraRaHub
+internal sealed class DalraRaHub
 {
     private const string LocalAppId = "dalrara";
     private readonly LocalAppConfigStore store;
     private readonly string deviceUuid;
     private readonly Func<InterAppMessage, Task<bool>> send;
     private readonly DalraRaBarcodePrintService printService;
+    private DalraRaLaserHub? laserHub;
 
     public DalraRaHub(LocalAppConfigStore store, string deviceUuid, Func<InterAppMessage, Task<bool>> send)
     {
@@ -64,20 +65,16 @@ internal sealed partial class DalraRaHub
                 {
                     HandleBarcodePrint(m, call);
                 }
-                else
+                else if (call.Method is "laserConn" or "laserData" or "laserDis" or "laserForceDis" or "laserRuntimeContext" ||
+                    call.Method.StartsWith("autonicsLaser", StringComparison.Ordinal))
                 {
-                    HandleOtherBridgeCall(m, call);
+                    // The laser methods of SytaVex and GarvaRo go to the laser hub, made at the first of them.
+                    _ = LazyInitializer.EnsureInitialized(ref laserHub, () => new DalraRaLaserHub(store, deviceUuid, send)).HandleBridgeCallAsync(m, call);
                 }
 
                 break;
         }
     }
-
-    /// <summary>
-    /// Every bridge method other than barcodePrint comes here (the laser methods are written in
-    /// their own file). Left unimplemented, such a call gets no reply.
-    /// </summary>
-    partial void HandleOtherBridgeCall(InterAppMessage request, InterAppBridgeCallPayload call);
 
     public DalraRaRelayRegistrationSnapshot BuildRelayRegistration()
     {

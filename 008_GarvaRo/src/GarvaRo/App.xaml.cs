@@ -412,7 +412,7 @@ public partial class App : Application
             : string.Empty;
     }
 
-    private static void TryLaunchBundledDalraRaIfNeeded()
+    internal static void TryLaunchBundledDalraRaIfNeeded()
     {
         var dalraRaPath = Path.Combine(AppContext.BaseDirectory, DalraRaExecutableFileName);
         // Only a DalraRa running from this same bundled path counts. A process with the same name
@@ -462,7 +462,7 @@ public partial class App : Application
         return $"{ShellAppUserModelIdPrefix}.{installLine}";
     }
 
-    internal static bool IsExecutableAlreadyRunning(string executablePath)
+    private static bool IsExecutableAlreadyRunning(string executablePath)
     {
         var matchingProcessName = Path.GetFileNameWithoutExtension(executablePath);
         foreach (var process in Process.GetProcessesByName(matchingProcessName))

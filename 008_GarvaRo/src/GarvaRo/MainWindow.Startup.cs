@@ -62,7 +62,7 @@ public partial class MainWindow
     private static bool ReadUpdateHistoryFlag(JsonElement item, string propertyName)
     {
         return item.TryGetProperty(propertyName, out var flag)
-            && (flag.ValueKind == JsonValueKind.True || flag.ToString().Trim().ToUpperInvariant() is "1" or "Y" or "TRUE");
+            && flag.ToString().Trim().ToUpperInvariant() is "1" or "Y" or "TRUE";
     }
 
     /// <summary>
@@ -92,21 +92,19 @@ public partial class MainWindow
             false);
     }
 
+    /// <summary>
+    /// Starts the bundled DalraRa as App does at startup; a missing DalraRa.exe is logged once.
+    /// </summary>
     private Task EnsureDalraRaRunningAsync()
     {
         var dalraRaPath = Path.Combine(AppContext.BaseDirectory, DalraRaExecutableFileName);
-        if (App.IsExecutableAlreadyRunning(dalraRaPath))
-        {
-            return Task.CompletedTask;
-        }
-
-        var launchResult = StartBundledExecutable(DalraRaExecutableFileName);
-        if (!launchResult.success && !hasLoggedMissingDalraRaExecutable)
+        if (!File.Exists(dalraRaPath) && !hasLoggedMissingDalraRaExecutable)
         {
             hasLoggedMissingDalraRaExecutable = true;
-            AppendOperationalLog("WARNING", launchResult.message, Brushes.Goldenrod);
+            AppendOperationalLog("WARNING", $"{DalraRaExecutableFileName} 파일을 찾지 못했습니다. {dalraRaPath}", Brushes.Goldenrod);
         }
 
+        App.TryLaunchBundledDalraRaIfNeeded();
         return Task.CompletedTask;
     }
 

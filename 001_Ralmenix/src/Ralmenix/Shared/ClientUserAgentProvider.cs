@@ -31,7 +31,7 @@ internal static class ClientUserAgentProvider
         head = head[..^1];
         if (mesUuids.Count > 0)
         {
-            head += "; mes=" + string.Join(",", mesUuids).Replace(";", string.Empty);
+            head += "; mes=" + Clean(string.Join(",", mesUuids));
         }
 
         if (!string.IsNullOrWhiteSpace(chromiumVersion))

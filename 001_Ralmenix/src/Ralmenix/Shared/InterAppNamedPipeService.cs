@@ -22,7 +22,6 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
     private readonly string localDeviceGuid;
     private readonly CancellationTokenSource stopSource = new();
     private SynchronizationContext? receiveContext;
-    private NamedPipeServerStream? listeningStream;
     private Task? acceptLoop;
 
     public InterAppNamedPipeService(string localAppId, string localDeviceGuid)
@@ -42,11 +41,6 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
 
     public void Start()
     {
-        if (acceptLoop != null)
-        {
-            return;
-        }
-
         // Handlers run on the caller's context (the UI thread in the apps) when there is one.
         receiveContext = SynchronizationContext.Current;
         // The first instance listens before Start returns, so a send right after Start connects.
@@ -93,13 +87,7 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (stopSource.IsCancellationRequested)
-        {
-            return;
-        }
-
         stopSource.Cancel();
-        listeningStream?.Dispose();
         if (acceptLoop != null)
         {
             try
@@ -108,11 +96,9 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
             }
             catch (Exception)
             {
-                // The loop ends by cancellation or by its stream being disposed.
+                // A loop that failed earlier has nothing left to stop.
             }
         }
-
-        stopSource.Dispose();
     }
 
     private static string BuildPipeName(string deviceGuid, string appId)
@@ -125,7 +111,6 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
         var pipeName = BuildPipeName(localDeviceGuid, localAppId);
         while (!cancellationToken.IsCancellationRequested)
         {
-            listeningStream = server;
             try
             {
                 await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);

@@ -10,15 +10,11 @@ namespace Ralmenix.Shared;
 /// </summary>
 internal sealed class InterAppWpfPipeHost : IDisposable
 {
-    private readonly Application application;
     private readonly string appId;
-    private readonly string appName;
 
     public InterAppWpfPipeHost(Application application, string appId, string appName)
     {
-        this.application = application;
         this.appId = appId;
-        this.appName = appName;
     }
 
     public string LocalDeviceGuid { get; private set; } = string.Empty;
