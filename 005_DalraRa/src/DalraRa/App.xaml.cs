@@ -13,7 +13,7 @@ public partial class App : Application
     private RawInputScannerHost? scanner;
 
     /// <summary>
-    /// Starts the hub: the device id of local.db, the "dalrara" pipe, the relay sockets (whose
+    /// Starts the hub: the device id and user agent of local.db, the "dalrara" pipe, the relay sockets (whose
     /// vision bridge forwards ZVision's group results), the raw-input scanner host and the
     /// one-time Modbus auto-start reads. No window is opened.
     /// </summary>
@@ -22,6 +22,8 @@ public partial class App : Application
         base.OnStartup(e);
         var store = new LocalAppConfigStore();
         var deviceUuid = store.GetOrCreateUppercaseUuid("device_uuid");
+        // The user agent is written at every start, as LordaDor does, so the relay and GarvaRo find the device id.
+        store.SaveConfig("user_agent", ClientUserAgentProvider.Build("WINDOWS", typeof(App).Assembly.GetName().Version?.ToString() ?? "1.0.0.0", deviceUuid));
 
         var pipeService = new InterAppNamedPipeService("dalrara", deviceUuid);
         pipe = pipeService;

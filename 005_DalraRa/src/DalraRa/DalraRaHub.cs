@@ -37,6 +37,14 @@ internal sealed class DalraRaHub
             case InterAppMessageTypes.AppStartup:
                 Log("PIPE", $"앱 시작 알림을 받았습니다. FROM={m.FromAppId}", string.Empty);
                 break;
+            case InterAppMessageTypes.AppConsoleLog:
+                var line = m.DeserializePayload<InterAppConsoleLogPayload>();
+                if (line is not null)
+                {
+                    Log("CONSOLE", $"[{line.SourceAppId}/{line.SourceTag}] {line.Level} {line.Message} SOURCE={line.Source}:{line.Line}", string.Empty);
+                }
+
+                break;
             case InterAppMessageTypes.AppPrepareRequest:
                 var context = InterAppPrepareStartupContextPayload.Create(
                     store.TryGetConfig("site_server_url"),
@@ -61,15 +69,22 @@ internal sealed class DalraRaHub
                     break;
                 }
 
-                if (call.Method == "barcodePrint")
+                // A call without a method is answered as an unknown method.
+                var method = call.Method ?? string.Empty;
+                if (method == "barcodePrint")
                 {
                     HandleBarcodePrint(m, call);
                 }
-                else if (call.Method is "laserConn" or "laserData" or "laserDis" or "laserForceDis" or "laserRuntimeContext" ||
-                    call.Method.StartsWith("autonicsLaser", StringComparison.Ordinal))
+                else if (method is "laserConn" or "laserData" or "laserDis" or "laserForceDis" or "laserRuntimeContext" ||
+                    method.StartsWith("autonicsLaser", StringComparison.Ordinal))
                 {
                     // The laser methods of SytaVex and GarvaRo go to the laser hub, made at the first of them.
                     _ = LazyInitializer.EnsureInitialized(ref laserHub, () => new DalraRaLaserHub(store, deviceUuid, send)).HandleBridgeCallAsync(m, call);
+                }
+                else
+                {
+                    // Every other method fails back to its caller, so the page's <method>Result still fires.
+                    _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppBridgeResult, InterAppBridgeResultPayload.Create(method, false, $"DalraRa에서 처리하지 않는 메서드입니다. METHOD={method}", "METHOD_NOT_SUPPORTED", string.Empty), m.MessageId);
                 }
 
                 break;
@@ -144,11 +159,11 @@ internal sealed class DalraRaHub
     }
 
     /// <summary>
-    /// Reads the stored tags once for each Modbus client marked for auto start and logs the result.
+    /// Reads the stored tags once for each enabled Modbus client marked for auto start and logs the result.
     /// </summary>
     public async Task ReadAutoStartModbusAsync()
     {
-        foreach (var entry in store.GetModbusClientSettings(deviceUuid).Where(entry => entry.ServiceAutoStart))
+        foreach (var entry in store.GetModbusClientSettings(deviceUuid).Where(entry => entry.IsEnabled && entry.ServiceAutoStart))
         {
             var result = await DalraRaModbusClientRuntime.ReadConfiguredTagsAsync(entry, CancellationToken.None).ConfigureAwait(false);
             var values = string.Join(", ", result.Values.Select(value => $"{value.TagName}@{value.Address}={value.Value}"));

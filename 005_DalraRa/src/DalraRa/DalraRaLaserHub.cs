@@ -106,6 +106,11 @@ internal sealed class DalraRaLaserHub
             return (false, "레이저 OBJECT_NAME이 없어 DS 명령을 만들 수 없습니다.", null);
         }
 
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return (false, "레이저 VALUE가 없어 DS 명령을 만들 수 없습니다.", null);
+        }
+
         var (opened, error) = await EnsureSessionAsync();
         if (opened == null)
         {

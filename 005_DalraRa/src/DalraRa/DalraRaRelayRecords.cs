@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Ralmenix.Shared;
 
 namespace DalraRa;
@@ -20,6 +21,10 @@ internal sealed record DalraRaRelayRegistrationSnapshot(
     string Platform,
     string AppId);
 
+/// <summary>
+/// The target of a relay frame; its indexes may come as numbers or as number strings ("1").
+/// </summary>
+[JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
 internal sealed record DalraRaRelayTargetPayload(
     string Sitecode,
     string FactoryCode,

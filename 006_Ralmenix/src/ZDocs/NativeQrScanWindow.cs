@@ -180,7 +180,8 @@ internal sealed class NativeQrScanWindow : Window
                     FontSize = 28,
                     FontWeight = System.Windows.FontWeights.Bold,
                     Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#0F172A"))
-                }
+                },
+                statusText
             }
         };
 

@@ -462,7 +462,7 @@ public partial class App : Application
         return $"{ShellAppUserModelIdPrefix}.{installLine}";
     }
 
-    private static bool IsExecutableAlreadyRunning(string executablePath)
+    internal static bool IsExecutableAlreadyRunning(string executablePath)
     {
         var matchingProcessName = Path.GetFileNameWithoutExtension(executablePath);
         foreach (var process in Process.GetProcessesByName(matchingProcessName))

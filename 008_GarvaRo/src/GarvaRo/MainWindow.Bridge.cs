@@ -10,7 +10,7 @@ namespace GarvaRo;
 public partial class MainWindow
 {
     /// <summary>
-    /// qrScan, pdfViewer and vKeyboard run here; every other method goes to DalraRa as
+    /// qrScan, pdfViewer, getClientUuid and vKeyboard run here; every other method goes to DalraRa as
     /// app.bridge.call, whose app.bridge.result comes back through DispatchAgentsBridgeResultAsync.
     /// </summary>
     private async Task HandleAppBridgeCallAsync(WebViewBrowser targetBrowser, string rawMessage, string sourceTag)
@@ -42,6 +42,9 @@ public partial class MainWindow
                 return;
             case PdfViewerBridgeMethodName:
                 OpenPdfInPopupWindow(pdfUrl);
+                return;
+            case GetClientUuidBridgeMethodName:
+                await DispatchAppBridgeResultAsync(targetBrowser, method, true, App.LocalDeviceGuid, JsonSerializer.Serialize(new { clientUuid = App.LocalDeviceGuid }));
                 return;
             case "vKeyboard":
                 var keyboardResult = TryLaunchVirtualKeyboard();

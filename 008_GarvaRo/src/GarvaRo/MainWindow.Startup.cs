@@ -66,8 +66,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// LordaDor runs the update and then shuts GarvaRo down over the pipe; until then the overlay
-    /// offers only the exit.
+    /// Starts LordaDor in force-update mode (--force-update) and shows an overlay that offers only
+    /// the exit.
     /// </summary>
     private async Task HandleRequiredForceUpdateAsync(WindowsForceUpdateEvaluationResult evaluation)
     {
@@ -318,22 +318,14 @@ public partial class MainWindow
         return StartBundledExecutable(LordaDorExecutableFileName);
     }
 
+    /// <summary>
+    /// DalraRa opens no window, so it is started only when no DalraRa runs from this folder.
+    /// </summary>
     private Task<(bool success, string message)> LaunchOrActivateDalraRaAsync()
     {
-        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(DalraRaExecutableFileName)))
-        {
-            using (process)
-            {
-                if (process.MainWindowHandle != IntPtr.Zero)
-                {
-                    ShowWindow(process.MainWindowHandle, ShowWindowRestore);
-                    SetForegroundWindow(process.MainWindowHandle);
-                    return Task.FromResult((true, "DalraRa 창을 활성화했습니다."));
-                }
-            }
-        }
-
-        return Task.FromResult(StartBundledExecutable(DalraRaExecutableFileName));
+        return Task.FromResult(App.IsExecutableAlreadyRunning(Path.Combine(AppContext.BaseDirectory, DalraRaExecutableFileName))
+            ? (true, "DalraRa가 이미 실행 중입니다.")
+            : StartBundledExecutable(DalraRaExecutableFileName));
     }
 
     /// <summary>

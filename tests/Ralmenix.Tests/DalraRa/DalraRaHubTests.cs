@@ -78,6 +78,25 @@ public class DalraRaHubTests
     }
 
     [Fact]
+    public void Bridge_calls_without_a_method_or_a_handler_are_answered_as_failed_and_the_hub_goes_on()
+    {
+        var (hub, sent, _, _) = CreateHub();
+        var noMethod = InterAppMessage.Create("garvaro", "dalrara", "app.bridge.call", "{\"sourceAppId\":\"garvaro\",\"payloadJson\":\"{}\"}");
+        var setSetting = BridgeCall("setSetting", "{}");
+
+        hub.HandleMessage(noMethod);
+        hub.HandleMessage(setSetting);
+        hub.HandleMessage(InterAppMessage.Create("garvaro", "dalrara", "app.prepare.request", JsonSerializer.Serialize(InterAppPrepareRequestPayload.Create("garvaro"))));
+
+        Assert.Equal(3, sent.Count);
+        Assert.Equal([noMethod.MessageId, setSetting.MessageId], sent.Take(2).Select(reply => reply.ReplyToMessageId));
+        var results = sent.Take(2).Select(reply => reply.DeserializePayload<InterAppBridgeResultPayload>()!).ToArray();
+        Assert.Equal([string.Empty, "setSetting"], results.Select(result => result.Method));
+        Assert.All(results, result => Assert.False(result.Success));
+        Assert.Equal("app.prepare.result", sent[2].MessageType);
+    }
+
+    [Fact]
     public void Scans_go_to_garvaro_by_the_stored_hid_rules()
     {
         var (hub, sent, store, _) = CreateHub();

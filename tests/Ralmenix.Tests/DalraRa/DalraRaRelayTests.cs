@@ -18,7 +18,7 @@ public class DalraRaRelayTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     [Fact]
-    public async Task Relay_laser_marked_serial_is_sent_to_garvaro_as_laser_input()
+    public async Task Relay_laser_marked_serial_with_a_string_target_index_is_sent_to_garvaro_as_laser_input()
     {
         var (hub, sent, store, uuid) = DalraRaHubTests.CreateHub();
         var port = SaveRelaySetting(store, uuid);
@@ -32,7 +32,7 @@ public class DalraRaRelayTests
         using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
         await socket.ReceiveAsync(new byte[1024], CancellationToken.None).WaitAsync(Timeout);
         await SendTextAsync(socket, "{}\u001e");
-        await SendTextAsync(socket, "{\"type\":1,\"target\":\"relay\",\"arguments\":[{\"messageType\":\"laser_marked_serial\",\"serialValue\":\"S-1\"}]}\u001e");
+        await SendTextAsync(socket, "{\"type\":1,\"target\":\"relay\",\"arguments\":[{\"messageType\":\"laser_marked_serial\",\"target\":{\"sitecode\":\"S100\",\"locationIdx\":\"1\"},\"serialValue\":\"S-1\"}]}\u001e");
         for (var wait = 0; wait < 500 && sent.Count == 0; wait++)
         {
             await Task.Delay(20);

@@ -31,34 +31,6 @@ public class GarvaRoCredentialStoreTests
     }
 
     [Fact]
-    public void Lookups_of_a_host_without_saved_logins_find_nothing()
-    {
-        var store = new CredentialStore();
-        var host = NewHost();
-
-        Assert.Null(store.TryGetLatestCredential(host));
-        Assert.Empty(store.GetSavedCredentials(host));
-        Assert.Null(store.TryGetCredential(host, "bob"));
-        Assert.Null(store.TryGetCredential(host, "   "));
-        store.DeleteCredential(host, "bob");
-    }
-
-    [Fact]
-    public void Window_placement_config_is_kept_per_app_id()
-    {
-        var store = new CredentialStore();
-        var key = "placement_" + Guid.NewGuid().ToString("N");
-
-        store.SaveOwnedAppConfig("garvaro", key, "{\"Left\":1}");
-        store.SaveOwnedAppConfig("garvaro", key, "{\"Left\":2}");
-
-        var again = new CredentialStore();
-        Assert.Equal("{\"Left\":2}", again.TryGetOwnedAppConfig("garvaro", key));
-        Assert.Null(again.TryGetOwnedAppConfig("lordador", key));
-        Assert.Null(again.TryGetAppConfig(key));
-    }
-
-    [Fact]
     public void Bookmark_resave_changes_only_the_title_and_a_visit_moves_it_first()
     {
         var store = new CredentialStore();

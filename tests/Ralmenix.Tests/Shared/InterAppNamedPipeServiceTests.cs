@@ -48,19 +48,27 @@ public class InterAppNamedPipeServiceTests
     }
 
     [Fact]
-    public async Task MessageSending_handler_replaces_what_is_sent()
+    public async Task Messages_sent_one_after_another_are_raised_in_send_order()
     {
         var deviceGuid = Guid.NewGuid().ToString("D").ToUpperInvariant();
+        await using var garvaro = new InterAppNamedPipeService("garvaro", deviceGuid);
         await using var dalrara = new InterAppNamedPipeService("dalrara", deviceGuid);
-        await using var sender = new InterAppNamedPipeService("garvaro", deviceGuid);
-        var received = new TaskCompletionSource<InterAppMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        dalrara.MessageReceived += (_, e) => received.TrySetResult(e.Message);
-        sender.MessageSending += (_, e) => e.Message = e.Message with { MessageType = "app.replaced" };
-        dalrara.Start();
+        var received = new ConcurrentQueue<string>();
+        garvaro.MessageReceived += (_, e) => received.Enqueue(e.Message.DeserializePayload<InterAppScannerInputPayload>()!.Value);
+        garvaro.Start();
 
-        Assert.True(await sender.TrySendAsync("dalrara", "app.console.log", new { Text = "x" }));
+        var sentValues = Enumerable.Range(1, 30).Select(number => "SCAN-" + number).ToArray();
+        foreach (var value in sentValues)
+        {
+            Assert.True(await dalrara.TrySendAsync("garvaro", "app.scanner.input", InterAppScannerInputPayload.Create(value, "test")));
+        }
 
-        Assert.Equal("app.replaced", (await received.Task.WaitAsync(TimeSpan.FromSeconds(10))).MessageType);
+        for (var wait = 0; wait < 250 && received.Count < sentValues.Length; wait++)
+        {
+            await Task.Delay(20);
+        }
+
+        Assert.Equal(sentValues, received.ToArray());
     }
 
     [Fact]

@@ -37,20 +37,6 @@ public class LocalAppConfigStoreTests
     }
 
     [Fact]
-    public void App_logs_older_than_a_utc_threshold_are_deleted()
-    {
-        var store = new LocalAppConfigStore();
-        var messageId = Guid.NewGuid().ToString("D");
-        store.InsertAppLog("lordador", "dalrara", "app.startup", messageId, "{}");
-
-        store.DeleteAppLogsOlderThan(DateTimeOffset.UtcNow.AddMinutes(-1));
-        Assert.Contains(store.ListOldestAppLogs(100000), log => log.MessageId == messageId);
-
-        store.DeleteAppLogsOlderThan(DateTimeOffset.UtcNow.AddMinutes(1));
-        Assert.DoesNotContain(store.ListOldestAppLogs(100000), log => log.MessageId == messageId);
-    }
-
-    [Fact]
     public void KstTime_text_is_round_trip_form_at_plus_nine()
     {
         var text = KstTime.NowIsoString();

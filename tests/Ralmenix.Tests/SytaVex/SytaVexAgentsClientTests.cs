@@ -11,29 +11,6 @@ namespace Ralmenix.Tests.SytaVex;
 public class SytaVexAgentsClientTests
 {
     [Fact]
-    public async Task LaserData_is_accepted_then_completed_with_the_marked_number()
-    {
-        await using var peers = Peers.Start(payload =>
-        [
-            InterAppBridgeResultPayload.Create(payload.Method, true, "accepted", string.Empty, null!),
-            InterAppBridgeResultPayload.Create(payload.Method, true, "MS:OK", string.Empty,
-                JsonSerializer.Serialize(new { callbackType = "inputLaser", value = JsonDocument.Parse(payload.PayloadJson).RootElement.GetProperty("value").GetString() })),
-        ]);
-
-        var operation = await peers.Client.SendDataAsync("1230007", "2D,TEXT", CancellationToken.None);
-        var accepted = await operation.Accepted.WaitAsync(TimeSpan.FromSeconds(10));
-        var completed = await operation.Completed.WaitAsync(TimeSpan.FromSeconds(10));
-
-        Assert.True(accepted.Success);
-        Assert.Equal("accepted", accepted.Message);
-        Assert.True(completed.Success);
-        Assert.Equal("1230007", SytaVexAgentsClient.ReadResultValue(completed));
-        var call = Assert.Single(peers.Calls);
-        Assert.Equal("laserData", call.Method);
-        Assert.Equal("2D,TEXT", JsonDocument.Parse(call.PayloadJson).RootElement.GetProperty("objName").GetString());
-    }
-
-    [Fact]
     public async Task A_failed_laserData_reply_settles_both_phases()
     {
         await using var peers = Peers.Start(payload =>

@@ -127,10 +127,11 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
                 continue;
             }
 
-            // The next instance listens before this connection is read.
+            // The next instance listens before this connection is read; connections are read one
+            // at a time, so messages are raised in the order their connections were accepted.
             var connected = server;
             server = CreateServer(pipeName);
-            _ = Task.Run(() => ReadConnectionAsync(connected, cancellationToken), CancellationToken.None);
+            await ReadConnectionAsync(connected, cancellationToken).ConfigureAwait(false);
         }
 
         server.Dispose();
