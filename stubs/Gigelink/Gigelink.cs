@@ -64,16 +64,11 @@ public sealed class GigelinkCamera : IDisposable
         thread.Start();
     }
 
-    public void Stop()
+    public void Dispose()
     {
         stopEvent.Set();
         thread?.Join();
         thread = null;
-    }
-
-    public void Dispose()
-    {
-        Stop();
     }
 
     private void WorkerThread()

@@ -25,7 +25,7 @@ public partial class App : Application
         // The user agent is written at every start, as LordaDor does, so the relay and GarvaRo find the device id.
         store.SaveConfig("user_agent", ClientUserAgentProvider.Build("WINDOWS", typeof(App).Assembly.GetName().Version?.ToString() ?? "1.0.0.0", deviceUuid));
 
-        var pipeService = new InterAppNamedPipeService("dalrara", deviceUuid);
+        var pipeService = new InterAppNamedPipeService(RalmenixAppIds.DalraRa, deviceUuid);
         pipe = pipeService;
         hub = new DalraRaHub(store, deviceUuid, message => pipeService.TrySendAsync(message));
         pipeService.MessageReceived += Pipe_MessageReceived;

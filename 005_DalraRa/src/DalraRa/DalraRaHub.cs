@@ -10,7 +10,6 @@ namespace DalraRa;
 /// </summary>
 internal sealed class DalraRaHub
 {
-    private const string LocalAppId = "dalrara";
     private readonly LocalAppConfigStore store;
     private readonly string deviceUuid;
     private readonly Func<InterAppMessage, Task<bool>> send;
@@ -50,7 +49,7 @@ internal sealed class DalraRaHub
                     store.TryGetConfig("site_server_url"),
                     store.TryGetConfig("web_mode"),
                     store.TryGetConfig("is_developer_device") == "1");
-                _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppPrepareResult, InterAppPrepareResultPayload.Create(LocalAppId, true, "DalraRa 준비가 완료되었습니다.", context), m.MessageId);
+                _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppPrepareResult, InterAppPrepareResultPayload.Create(RalmenixAppIds.DalraRa, true, "DalraRa 준비가 완료되었습니다.", context), m.MessageId);
                 break;
             case InterAppMessageTypes.AppBridgeCall:
                 InterAppBridgeCallPayload? call;
@@ -102,7 +101,7 @@ internal sealed class DalraRaHub
             mapping?.LineIdx ?? 0,
             mapping?.ProcessIdx ?? 0,
             "WINDOWS",
-            LocalAppId);
+            RalmenixAppIds.DalraRa);
     }
 
     public IReadOnlyList<DalraRaRelaySocketSetting> ReadRelaySettings()
@@ -121,7 +120,7 @@ internal sealed class DalraRaHub
 
     public Task ForwardLaserMarkedAsync(DalraRaLaserMarkedRelayPayload payload)
     {
-        return SendAsync("garvaro", InterAppMessageTypes.LaserInput, InterAppLaserInputPayload.Create(payload.SerialValue ?? string.Empty, "relay"));
+        return SendAsync(RalmenixAppIds.GarvaRo, InterAppMessageTypes.LaserInput, InterAppLaserInputPayload.Create(payload.SerialValue ?? string.Empty, "relay"));
     }
 
     public Task LogNotifyAsync(DalraRaNotifyRelayPayload payload)
@@ -154,8 +153,8 @@ internal sealed class DalraRaHub
         }
 
         _ = matchedRule.DeviceKind == "nfc"
-            ? SendAsync("garvaro", InterAppMessageTypes.NfcInput, InterAppNfcInputPayload.Create(value, deviceName ?? string.Empty))
-            : SendAsync("garvaro", InterAppMessageTypes.ScannerInput, InterAppScannerInputPayload.Create(value, deviceName ?? string.Empty));
+            ? SendAsync(RalmenixAppIds.GarvaRo, InterAppMessageTypes.NfcInput, InterAppNfcInputPayload.Create(value, deviceName ?? string.Empty))
+            : SendAsync(RalmenixAppIds.GarvaRo, InterAppMessageTypes.ScannerInput, InterAppScannerInputPayload.Create(value, deviceName ?? string.Empty));
     }
 
     /// <summary>
@@ -198,6 +197,6 @@ internal sealed class DalraRaHub
     /// </summary>
     private Task<bool> SendAsync(string toAppId, string messageType, object payload, string? replyTo = null)
     {
-        return send(InterAppMessage.Create(LocalAppId, toAppId, messageType, JsonSerializer.Serialize(payload), replyTo));
+        return send(InterAppMessage.Create(RalmenixAppIds.DalraRa, toAppId, messageType, JsonSerializer.Serialize(payload), replyTo));
     }
 }

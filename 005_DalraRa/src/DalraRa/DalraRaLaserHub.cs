@@ -11,7 +11,6 @@ namespace DalraRa;
 /// </summary>
 internal sealed class DalraRaLaserHub
 {
-    private const string LocalAppId = "dalrara";
     private readonly LocalAppConfigStore store;
     private readonly string deviceUuid;
     private readonly Func<InterAppMessage, Task<bool>> send;
@@ -149,7 +148,7 @@ internal sealed class DalraRaLaserHub
     /// </summary>
     private async Task ForceDisconnectAsync(InterAppMessage request, InterAppBridgeCallPayload call)
     {
-        var decision = ownership.TryReserveForceRelease("garvaro");
+        var decision = ownership.TryReserveForceRelease(RalmenixAppIds.GarvaRo);
         if (!decision.IsAllowed)
         {
             await ReplyAsync(request, call, false, decision.Message, string.Empty, null);
@@ -169,7 +168,7 @@ internal sealed class DalraRaLaserHub
             !string.Equals(decision.OwnerAppId, request.FromAppId, StringComparison.OrdinalIgnoreCase))
         {
             var notice = InterAppBridgeResultPayload.Create("laserDis", false, $"{request.FromAppId}에서 레이저 연결을 강제로 해제했습니다.", string.Empty, null!);
-            await send(InterAppMessage.Create(LocalAppId, decision.OwnerAppId, InterAppMessageTypes.AppBridgeResult, JsonSerializer.Serialize(notice)));
+            await SendResultAsync(decision.OwnerAppId, notice, null);
         }
 
         await ReplyAsync(request, call, true, "레이저 연결을 강제로 해제했습니다.", string.Empty, null);
@@ -356,7 +355,7 @@ internal sealed class DalraRaLaserHub
 
     private async Task RunSessionAsync(LaserTransportSession opened)
     {
-        await opened.RunReceiveLoopAsync(text => OnResponse(opened, text), CancellationToken.None);
+        await opened.RunReceiveLoopAsync(OnResponse, CancellationToken.None);
         // A link that ended by itself is cleared here; CloseSession has already cleared its own.
         if (Interlocked.CompareExchange(ref session, null, opened) == opened)
         {
@@ -392,7 +391,7 @@ internal sealed class DalraRaLaserHub
         return await waiter.Task;
     }
 
-    private void OnResponse(LaserTransportSession opened, string text)
+    private void OnResponse(string text)
     {
         var token = LaserTransportSession.NormalizeCommandIntermediateResponse(text).ToUpperInvariant();
         if (string.IsNullOrWhiteSpace(token))
@@ -408,10 +407,6 @@ internal sealed class DalraRaLaserHub
         else if (token is "MS:OK" or "MS:ERR")
         {
             CompleteMark(token);
-        }
-        else
-        {
-            opened.AddCommandIntermediateResponse(text);
         }
     }
 
@@ -434,7 +429,7 @@ internal sealed class DalraRaLaserHub
                 pendingDataValue = null;
                 if (ownership.TryRouteAsyncResult(completion, out var targetAppId, out var replyTo))
                 {
-                    _ = send(InterAppMessage.Create(LocalAppId, targetAppId, InterAppMessageTypes.AppBridgeResult, JsonSerializer.Serialize(completion), replyTo));
+                    _ = SendResultAsync(targetAppId, completion, replyTo);
                 }
 
                 return;
@@ -463,8 +458,12 @@ internal sealed class DalraRaLaserHub
 
     private Task<bool> ReplyAsync(InterAppMessage request, InterAppBridgeCallPayload call, bool success, string message, string errorCode, string? payloadJson)
     {
-        var result = InterAppBridgeResultPayload.Create(call.Method, success, message, errorCode, payloadJson!);
-        return send(InterAppMessage.Create(LocalAppId, request.FromAppId, InterAppMessageTypes.AppBridgeResult, JsonSerializer.Serialize(result), request.MessageId));
+        return SendResultAsync(request.FromAppId, InterAppBridgeResultPayload.Create(call.Method, success, message, errorCode, payloadJson!), request.MessageId);
+    }
+
+    private Task<bool> SendResultAsync(string toAppId, InterAppBridgeResultPayload result, string? replyTo)
+    {
+        return send(InterAppMessage.Create(RalmenixAppIds.DalraRa, toAppId, InterAppMessageTypes.AppBridgeResult, JsonSerializer.Serialize(result), replyTo));
     }
 
     private static JsonElement ParseArgs(string? payloadJson)

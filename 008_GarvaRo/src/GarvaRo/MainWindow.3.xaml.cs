@@ -378,7 +378,7 @@ namespace GarvaRo
             ReloadBookmarkItems();
             RefreshWindowTitles();
             RestoreBrowserUiState();
-            RestoreWindowPlacement();
+            RestoreWindowPlacement(this, MainWindowPlacementConfigKey);
             ApplyBuildConfigurationUi();
             RefreshBookmarkButtonState(null);
             // The startup sync message is logged once, after the UI state has been restored.

@@ -130,14 +130,7 @@ public partial class MainWindow
         }
 
         var script = $"(() => {{ if (typeof window.{functionName} === 'function') {{ window.{functionName}({JsonSerializer.Serialize(value)}); }} }})();";
-        try
-        {
-            return (await targetBrowser.EvaluateScriptAsync(script)).Success;
-        }
-        catch
-        {
-            return false;
-        }
+        return (await targetBrowser.EvaluateScriptAsync(script)).Success;
     }
 
     private void InitializeGlobalShortcutHandling()

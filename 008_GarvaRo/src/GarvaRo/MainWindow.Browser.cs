@@ -656,7 +656,7 @@ public partial class MainWindow
             Height = Math.Max(DefaultPopupHeight, DefaultQrScanHeight),
             Content = layout
         };
-        RestoreAuxiliaryWindowPlacement(previewWindow, PrintPreviewWindowPlacementConfigKey);
+        RestoreWindowPlacement(previewWindow, PrintPreviewWindowPlacementConfigKey);
 
         popupWindows[previewBrowser] = previewWindow;
         previewWindow.Title = BuildWindowTitle(GetStoredBrowserPageTitle(previewBrowser));
@@ -682,7 +682,7 @@ public partial class MainWindow
         };
         previewWindow.Closed += (_, _) =>
         {
-            SaveAuxiliaryWindowPlacement(previewWindow, PrintPreviewWindowPlacementConfigKey);
+            SaveWindowPlacement(previewWindow, PrintPreviewWindowPlacementConfigKey);
             popupWindows.Remove(previewBrowser);
             browserPageTitles.Remove(previewBrowser);
             if (!previewBrowser.IsDisposed)
@@ -761,7 +761,7 @@ public partial class MainWindow
                 Topmost = true,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            RestoreAuxiliaryWindowPlacement(scanWindow, QrScanWindowPlacementConfigKey);
+            RestoreWindowPlacement(scanWindow, QrScanWindowPlacementConfigKey);
             scanWindow.ScanDetected += QrScanWindow_ScanDetected;
             scanWindow.ScanCancelled += QrScanWindow_ScanCancelled;
             scanWindow.Closing += QrScanWindow_Closing;

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        SaveAuxiliaryWindowPlacement(window, QrScanWindowPlacementConfigKey);
+        SaveWindowPlacement(window, QrScanWindowPlacementConfigKey);
         ReleaseQrScanModalWindowLock();
 
         // The scan events are detached so the closed window no longer holds this handler or
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         shutdownCancellationTokenSource.Cancel();
         optionalUpdateBannerCancellationTokenSource?.Cancel();
         connectivityMonitorTimer.Stop();
-        SaveWindowPlacement();
+        SaveWindowPlacement(this, MainWindowPlacementConfigKey);
         SaveBrowserUiState();
         CloseAddressSuggestions();
         CloseBrowserFindPanel(true);

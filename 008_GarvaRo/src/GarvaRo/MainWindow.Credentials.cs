@@ -96,7 +96,7 @@ public partial class MainWindow
                 Owner = ResolveDialogTargetWindow(targetBrowser) ?? this,
                 Content = layout
             };
-            RestoreAuxiliaryWindowPlacement(managerWindow, CredentialManagerWindowPlacementConfigKey);
+            RestoreWindowPlacement(managerWindow, CredentialManagerWindowPlacementConfigKey);
             fillButton.Click += async (_, _) =>
             {
                 if (credentialList.SelectedItem is SavedCredential credential)
@@ -114,7 +114,7 @@ public partial class MainWindow
                     credentialList.ItemsSource = credentialStore.GetSavedCredentials(message.Host);
                 }
             };
-            managerWindow.Closed += (_, _) => SaveAuxiliaryWindowPlacement(managerWindow, CredentialManagerWindowPlacementConfigKey);
+            managerWindow.Closed += (_, _) => SaveWindowPlacement(managerWindow, CredentialManagerWindowPlacementConfigKey);
             managerWindow.Show();
             AppendLog("INFO", $"[{sourceTag}] 저장된 로그인 창을 열었습니다. HOST={message.Host}", Brushes.LightSkyBlue);
         }).Task;

@@ -132,37 +132,6 @@ public partial class MainWindow
                 .IntersectsWith(new Rect(placement.Left, placement.Top, placement.Width, placement.Height));
     }
 
-    /// <summary>
-    /// Same JSON as the main window's placement, stored under the window's own key.
-    /// </summary>
-    private void RestoreAuxiliaryWindowPlacement(Window window, string configKey)
-    {
-        WindowPlacementConfig? placement;
-        try
-        {
-            placement = JsonSerializer.Deserialize<WindowPlacementConfig>(TryGetWorksShellConfig(configKey) ?? string.Empty);
-        }
-        catch (JsonException)
-        {
-            return;
-        }
-
-        if (placement is null || !IsWindowPlacementValid(placement))
-        {
-            return;
-        }
-
-        window.WindowStartupLocation = WindowStartupLocation.Manual;
-        (window.Left, window.Top, window.Width, window.Height) = (placement.Left, placement.Top, placement.Width, placement.Height);
-        window.WindowState = placement.WindowState == nameof(WindowState.Maximized) ? WindowState.Maximized : WindowState.Normal;
-    }
-
-    private void SaveAuxiliaryWindowPlacement(Window window, string configKey)
-    {
-        var bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
-        SaveWorksShellConfig(configKey, JsonSerializer.Serialize(new WindowPlacementConfig(bounds.Left, bounds.Top, bounds.Width, bounds.Height, window.WindowState.ToString())));
-    }
-
     private static string BuildInvalidAddressPageHtml(string invalidAddress)
     {
         return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>잘못된 주소</title></head>"
@@ -249,13 +218,14 @@ public partial class MainWindow
     {
         garvaroBookmarks.Clear();
         garvaroBookmarks.AddRange(credentialStore.GetGarvaRoBookmarks());
-        bookmarkPageIndex = Math.Min(bookmarkPageIndex, Math.Max(0, (garvaroBookmarks.Count - 1) / BookmarkPageSize));
         RefreshBookmarkPageItems();
     }
 
     private void RefreshBookmarkPageItems()
     {
         var pageCount = Math.Max(1, (garvaroBookmarks.Count + BookmarkPageSize - 1) / BookmarkPageSize);
+        // A page index past the end, after bookmarks were removed, moves to the last page.
+        bookmarkPageIndex = Math.Min(bookmarkPageIndex, pageCount - 1);
         BookmarkItemsControl.ItemsSource = garvaroBookmarks.Skip(bookmarkPageIndex * BookmarkPageSize).Take(BookmarkPageSize).ToList();
         BookmarkPageText.Text = $"{bookmarkPageIndex + 1} / {pageCount}";
         BookmarkPreviousPageButton.IsEnabled = bookmarkPageIndex > 0;

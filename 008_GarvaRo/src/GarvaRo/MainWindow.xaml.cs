@@ -268,9 +268,13 @@ public partial class MainWindow : Window
         activeBrowser.LoadHtml(BuildInvalidAddressPageHtml(invalidAddress), InvalidAddressPageUrl);
     }
 
-    private void RestoreWindowPlacement()
+    /// <summary>
+    /// The main window and the auxiliary windows keep their placement as the same JSON, each
+    /// under its own key.
+    /// </summary>
+    private void RestoreWindowPlacement(Window window, string configKey)
     {
-        var rawPlacement = TryGetWorksShellConfig(MainWindowPlacementConfigKey);
+        var rawPlacement = TryGetWorksShellConfig(configKey);
         if (string.IsNullOrWhiteSpace(rawPlacement))
         {
             return;
@@ -293,19 +297,19 @@ public partial class MainWindow : Window
             return;
         }
 
-        WindowStartupLocation = WindowStartupLocation.Manual;
-        Left = placement.Left;
-        Top = placement.Top;
-        Width = placement.Width;
-        Height = placement.Height;
+        window.WindowStartupLocation = WindowStartupLocation.Manual;
+        window.Left = placement.Left;
+        window.Top = placement.Top;
+        window.Width = placement.Width;
+        window.Height = placement.Height;
         // Any saved state other than Maximized, including Minimized, restores as Normal, so the
         // window never starts minimized.
-        WindowState = string.Equals(placement.WindowState, nameof(WindowState.Maximized), StringComparison.Ordinal)
+        window.WindowState = string.Equals(placement.WindowState, nameof(WindowState.Maximized), StringComparison.Ordinal)
             ? WindowState.Maximized
             : WindowState.Normal;
     }
 
-    private void SaveWindowPlacement()
+    private void SaveWindowPlacement(Window window, string configKey)
     {
         // Without the settings database nothing is written and the placement is simply not kept.
         if (!credentialStore.DatabaseExists)
@@ -316,14 +320,14 @@ public partial class MainWindow : Window
         // When the window is maximized, Left, Top, Width and Height do not describe the
         // normal-size window, so RestoreBounds is saved instead. Restoring then returns to the
         // normal size.
-        var bounds = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+        var bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
         var placement = new WindowPlacementConfig(
             bounds.Left,
             bounds.Top,
             bounds.Width,
             bounds.Height,
-            WindowState.ToString());
-        SaveWorksShellConfig(MainWindowPlacementConfigKey, JsonSerializer.Serialize(placement));
+            window.WindowState.ToString());
+        SaveWorksShellConfig(configKey, JsonSerializer.Serialize(placement));
     }
 
     private void RestoreBrowserUiState()

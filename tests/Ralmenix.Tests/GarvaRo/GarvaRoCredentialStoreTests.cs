@@ -16,12 +16,12 @@ public class GarvaRoCredentialStoreTests
     [Fact]
     public void Declined_login_is_ignored_for_the_exact_user_until_removed()
     {
-        var store = new CredentialStore(useAgentDatabase: true);
+        var store = new CredentialStore();
         var host = NewHost();
 
         store.IgnoreCredential(host, "bob");
 
-        var again = new CredentialStore(enableDebugLogging: true);
+        var again = new CredentialStore();
         Assert.True(again.IsIgnored(host, "bob"));
         Assert.False(again.IsIgnored(host, " bob"));
         Assert.False(again.IsIgnored(host, "Bob"));

@@ -14,7 +14,7 @@ public class SytaVexAgentsClientTests
     public async Task A_failed_laserData_reply_settles_both_phases()
     {
         await using var peers = Peers.Start(payload =>
-            [InterAppBridgeResultPayload.Create(payload.Method, false, "laser busy", "LASER_BUSY", null!)]);
+            InterAppBridgeResultPayload.Create(payload.Method, false, "laser busy", "LASER_BUSY", null!));
 
         var operation = await peers.Client.SendDataAsync("1230007", "2D,TEXT", CancellationToken.None);
 
@@ -26,10 +26,8 @@ public class SytaVexAgentsClientTests
     public async Task Runtime_context_reply_is_read_into_start_values()
     {
         await using var peers = Peers.Start(payload =>
-        [
             InterAppBridgeResultPayload.Create(payload.Method, true, "ok", string.Empty,
-                """{"hasContext":true,"serialHead":"123","nextStartNo":7,"digits":4,"objName":" 2D,TEXT ","status":"READY","updatedAt":"x"}"""),
-        ]);
+                """{"hasContext":true,"serialHead":"123","nextStartNo":7,"digits":4,"objName":" 2D,TEXT ","status":"READY","updatedAt":"x"}"""));
 
         var context = await peers.Client.GetRuntimeContextAsync(CancellationToken.None);
 
@@ -68,13 +66,12 @@ public class SytaVexAgentsClientTests
         }
 
         public SytaVexAgentsClient Client { get; }
-        public List<InterAppBridgeCallPayload> Calls { get; } = [];
 
         /// <summary>
-        /// DalraRa answers every app.bridge.call with the given results, in order, each replying
-        /// to the call's message id.
+        /// DalraRa answers every app.bridge.call with the given result, replying to the call's
+        /// message id.
         /// </summary>
-        public static Peers Start(Func<InterAppBridgeCallPayload, InterAppBridgeResultPayload[]> answer)
+        public static Peers Start(Func<InterAppBridgeCallPayload, InterAppBridgeResultPayload> answer)
         {
             var deviceGuid = Guid.NewGuid().ToString("D").ToUpperInvariant();
             var peers = new Peers(
@@ -88,21 +85,12 @@ public class SytaVexAgentsClientTests
                     return;
                 }
 
-                var call = args.Message.DeserializePayload<InterAppBridgeCallPayload>()!;
-                lock (peers.Calls)
-                {
-                    peers.Calls.Add(call);
-                }
-
-                foreach (var result in answer(call))
-                {
-                    await peers.dalrara.TrySendAsync(InterAppMessage.Create(
-                        "dalrara",
-                        "sytavex",
-                        "app.bridge.result",
-                        JsonSerializer.Serialize(result),
-                        args.Message.MessageId));
-                }
+                await peers.dalrara.TrySendAsync(InterAppMessage.Create(
+                    "dalrara",
+                    "sytavex",
+                    "app.bridge.result",
+                    JsonSerializer.Serialize(answer(args.Message.DeserializePayload<InterAppBridgeCallPayload>()!)),
+                    args.Message.MessageId));
             };
             peers.sytavex.Start();
             peers.dalrara.Start();

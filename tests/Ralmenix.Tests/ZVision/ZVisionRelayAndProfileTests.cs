@@ -56,16 +56,13 @@ public class ZVisionRelayAndProfileTests
         store.ReplaceAppMesMappings(deviceGuid, [Mapping(deviceGuid, Guid.NewGuid().ToString("D"), " ", lineIdx: 1)]);
         await using var dalrara = new InterAppNamedPipeService("dalrara", deviceGuid);
         await using var zvision = new InterAppNamedPipeService("zvision", deviceGuid);
-        var receivedCount = 0;
-        dalrara.MessageReceived += (_, _) => Interlocked.Increment(ref receivedCount);
         dalrara.Start();
         App.LocalDeviceGuid = deviceGuid;
         App.InterAppPipe = zvision;
         var group = new ZVisionCompletedConveyorGroup(1, DateTimeOffset.Now, new Dictionary<int, ZVisionRoiQrResult>());
 
+        // dalrara listens, so any send would be accepted and make the dispatch true.
         Assert.False(await new ZVisionGroupRelayDispatcher(store, ZVisionSettingsProfile.Default).TryDispatchAsync(group));
-        await Task.Delay(200);
-        Assert.Equal(0, receivedCount);
     }
 
     [Fact]

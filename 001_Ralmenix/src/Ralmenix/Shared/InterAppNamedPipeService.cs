@@ -37,15 +37,14 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
     /// </summary>
     public static event EventHandler<InterAppMessageReceivedEventArgs>? ProcessMessageReceived;
 
-    public event EventHandler<InterAppMessageSendingEventArgs>? MessageSending;
-
     public void Start()
     {
         // Handlers run on the caller's context (the UI thread in the apps) when there is one.
         receiveContext = SynchronizationContext.Current;
         // The first instance listens before Start returns, so a send right after Start connects.
-        var server = CreateServer(BuildPipeName(localDeviceGuid, localAppId));
-        acceptLoop = Task.Run(() => AcceptLoopAsync(server, stopSource.Token));
+        var pipeName = BuildPipeName(localDeviceGuid, localAppId);
+        var server = CreateServer(pipeName);
+        acceptLoop = Task.Run(() => AcceptLoopAsync(server, pipeName, stopSource.Token));
     }
 
     public Task<bool> TrySendAsync(
@@ -63,9 +62,6 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
     /// </summary>
     public async Task<bool> TrySendAsync(InterAppMessage message, CancellationToken cancellationToken = default)
     {
-        var sendingArgs = new InterAppMessageSendingEventArgs(message);
-        MessageSending?.Invoke(this, sendingArgs);
-        message = sendingArgs.Message;
         try
         {
             await using var client = new NamedPipeClientStream(
@@ -106,9 +102,8 @@ internal sealed class InterAppNamedPipeService : IAsyncDisposable
         return $"Ralmenix.{deviceGuid.Trim().ToUpperInvariant()}.{appId.Trim().ToLowerInvariant()}";
     }
 
-    private async Task AcceptLoopAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
+    private async Task AcceptLoopAsync(NamedPipeServerStream server, string pipeName, CancellationToken cancellationToken)
     {
-        var pipeName = BuildPipeName(localDeviceGuid, localAppId);
         while (!cancellationToken.IsCancellationRequested)
         {
             try

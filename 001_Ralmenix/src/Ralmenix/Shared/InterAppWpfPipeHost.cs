@@ -30,8 +30,7 @@ internal sealed class InterAppWpfPipeHost : IDisposable
 
     public Task<bool> SendStartupAnnouncementAsync()
     {
-        return Pipe?.TrySendAsync(RalmenixAppIds.DalraRa, "app.startup", InterAppStartupPayload.Create(appId))
-               ?? Task.FromResult(false);
+        return TrySendToDalraRaAsync(InterAppMessageTypes.AppStartup, InterAppStartupPayload.Create(appId));
     }
 
     public Task<bool> TrySendToDalraRaAsync(string messageType, object? payload = null)

@@ -1,9 +1,6 @@
 using System;
 using System.ComponentModel;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
-using SQLitePCL;
 
 namespace Ralmenix.Shared;
 

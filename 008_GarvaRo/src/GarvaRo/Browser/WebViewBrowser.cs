@@ -78,16 +78,7 @@ namespace GarvaRo.Browser
         public string Address
         {
             get { return address; }
-            set
-            {
-                if (core == null)
-                {
-                    address = value ?? string.Empty;
-                    return;
-                }
-
-                Load(value);
-            }
+            set { Load(value); }
         }
 
         /// <summary>
@@ -148,8 +139,13 @@ namespace GarvaRo.Browser
         /// </summary>
         public void LoadHtml(string html, string url)
         {
+            // The filter is added once per url; a page served again only replaces its html.
+            if (htmlPages.TryAdd(url, html))
+            {
+                core?.AddWebResourceRequestedFilter(url, CoreWebView2WebResourceContext.Document, CoreWebView2WebResourceRequestSourceKinds.Document);
+            }
+
             htmlPages[url] = html;
-            core?.AddWebResourceRequestedFilter(url, CoreWebView2WebResourceContext.Document, CoreWebView2WebResourceRequestSourceKinds.Document);
             Load(url);
         }
 

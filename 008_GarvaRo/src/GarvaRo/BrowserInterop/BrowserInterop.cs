@@ -266,7 +266,7 @@ namespace GarvaRo.BrowserInterop
         private static BrowserRuntimeSettings? settings;
         private static Task<CoreWebView2Environment>? environmentTask;
 
-        public static bool IsInitialized { get; private set; }
+        public static bool IsInitialized => settings != null;
 
         /// <summary>
         /// Throws WebView2RuntimeNotFoundException when no runtime is installed; needs no Initialize.
@@ -284,14 +284,12 @@ namespace GarvaRo.BrowserInterop
         public static void Initialize(BrowserRuntimeSettings runtimeSettings)
         {
             settings = runtimeSettings;
-            IsInitialized = true;
         }
 
         public static void Shutdown()
         {
             settings = null;
             environmentTask = null;
-            IsInitialized = false;
         }
 
         /// <summary>
