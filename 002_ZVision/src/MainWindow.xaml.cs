@@ -285,10 +285,20 @@ public partial class MainWindow : Window
 
     private void OnProductViewCanvasSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        // Only the first sized layout places the ROIs. Later size changes resize the preview but
-        // leave ROI pixel positions as they are.
+        // Only the first sized layout places the ROIs. Later size changes resize the preview and
+        // scale the ROIs with the canvas, so the shown, analyzed and saved fractions stay the same.
         if (_isInitialRoiLayoutApplied || ProductViewCanvas.ActualWidth <= 0 || ProductViewCanvas.ActualHeight <= 0)
         {
+            if (_isInitialRoiLayoutApplied && e.PreviousSize.Width > 0 && e.PreviousSize.Height > 0 && e.NewSize.Width > 0 && e.NewSize.Height > 0)
+            {
+                var scaleX = e.NewSize.Width / e.PreviousSize.Width;
+                var scaleY = e.NewSize.Height / e.PreviousSize.Height;
+                foreach (var (rectangle, label) in new[] { (Roi1Rectangle, Roi1LabelTextBlock), (Roi2Rectangle, Roi2LabelTextBlock), (Roi3Rectangle, Roi3LabelTextBlock) })
+                {
+                    SetRoiBounds(rectangle, label, Canvas.GetLeft(rectangle) * scaleX, Canvas.GetTop(rectangle) * scaleY, rectangle.Width * scaleX, rectangle.Height * scaleY);
+                }
+            }
+
             ResizeCameraPreviewImage();
             return;
         }

@@ -130,13 +130,14 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Controls are always re-enabled, even after early returns or errors.
-            StartButton.IsEnabled = true;
+            // Controls are always re-enabled, even after early returns or errors, but Start and
+            // the agent button stay disabled while a GarvaRo shutdown runs.
+            StartButton.IsEnabled = !_isGarvaRoShutdownRunning;
             BaseNumberTextBox.IsEnabled = true;
             SequenceTextBox.IsEnabled = true;
             ObjectNameTextBox.IsEnabled = true;
             LaserIdentifierComboBox.IsEnabled = true;
-            AgentStatusButton.IsEnabled = true;
+            AgentStatusButton.IsEnabled = !_isGarvaRoShutdownRunning;
         }
     }
 

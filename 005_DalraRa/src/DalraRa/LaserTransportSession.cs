@@ -194,8 +194,8 @@ internal sealed class LaserTransportSession : IDisposable
                 }
 
                 // The search starts at 1 because index 0 is now the STX itself. Without a matching
-                // ETX the frame is still incomplete, and only a known token anywhere in the buffer
-                // can be returned. The partial frame stays buffered.
+                // ETX the frame is still incomplete, and nothing is returned: a token inside it
+                // belongs to the frame. The partial frame stays buffered.
                 int etxIndex = IndexOfPendingByte((byte)'\x03', 1);
                 if (etxIndex >= 0)
                 {
@@ -208,7 +208,7 @@ internal sealed class LaserTransportSession : IDisposable
                     return true;
                 }
 
-                return TryDequeueKnownPendingResponseToken(out responseText);
+                return false;
             }
 
             // An ETX with no STX before it is still returned as a frame, together with everything

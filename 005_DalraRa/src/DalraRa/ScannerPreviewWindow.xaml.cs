@@ -58,6 +58,7 @@ internal sealed class RawInputScannerHost : IDisposable
     private HwndSource? hwndSource;
     private IntPtr currentDeviceHandle;
     private string currentDeviceName = string.Empty;
+    private bool isShiftDown;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct RawInputDevice
@@ -187,6 +188,11 @@ internal sealed class RawInputScannerHost : IDisposable
 
     private void HandleKeyboardInput(int virtualKey, int makeCode, int keyboardMessage, IntPtr deviceHandle, string deviceName)
     {
+        // Shift is followed from the raw input itself, press and release, because the thread
+        // keyboard state does not see keys typed into another window.
+        if (virtualKey == VkShift)
+            isShiftDown = keyboardMessage is WmKeyDown or WmSysKeyDown;
+
         if (keyboardMessage is not WmKeyDown and not WmSysKeyDown)
             return;
 
@@ -211,7 +217,7 @@ internal sealed class RawInputScannerHost : IDisposable
 
         // Keys that produce no text or only whitespace, including space and tab, are skipped
         // without touching the timing history.
-        if (!TryTranslateVirtualKey(virtualKey, makeCode, out var translatedText) || string.IsNullOrWhiteSpace(translatedText))
+        if (!TryTranslateVirtualKey(virtualKey, makeCode, isShiftDown, out var translatedText) || string.IsNullOrWhiteSpace(translatedText))
             return;
 
         // Keys from a second device while a scan is in progress discard the partial scan, so
@@ -423,14 +429,16 @@ internal sealed class RawInputScannerHost : IDisposable
         return value;
     }
 
-    private static bool TryTranslateVirtualKey(int virtualKey, int makeCode, out string translatedText)
+    private static bool TryTranslateVirtualKey(int virtualKey, int makeCode, bool isShiftDown, out string translatedText)
     {
         translatedText = string.Empty;
         var keyState = new byte[256];
-        // The current shift and caps state is taken from the thread keyboard state, so characters
-        // come out in the case that state reports.
+        // The caps state is taken from the thread keyboard state and Shift from the raw input, so
+        // characters come out in the case the scanner typed.
         if (!GetKeyboardState(keyState))
             return false;
+
+        keyState[VkShift] = isShiftDown ? (byte)0x80 : (byte)0;
 
         var sb = new StringBuilder(8);
         var layout = GetKeyboardLayout(0);

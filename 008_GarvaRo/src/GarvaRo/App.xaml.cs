@@ -465,13 +465,14 @@ public partial class App : Application
     internal static bool IsExecutableAlreadyRunning(string executablePath)
     {
         var matchingProcessName = Path.GetFileNameWithoutExtension(executablePath);
+        var isRunning = false;
         foreach (var process in Process.GetProcessesByName(matchingProcessName))
         {
             try
             {
-                if (IsMatchingExecutableProcess(process, executablePath))
+                if (!isRunning && IsMatchingExecutableProcess(process, executablePath))
                 {
-                    return true;
+                    isRunning = true;
                 }
             }
             catch
@@ -484,7 +485,7 @@ public partial class App : Application
             }
         }
 
-        return false;
+        return isRunning;
     }
 
     private static bool IsMatchingExecutableProcess(Process process, string executablePath)

@@ -375,6 +375,9 @@ public partial class MainWindow : Window
 
         if (key == Key.F9 && modifiers == ModifierKeys.None)
         {
+            // Handled is set before the await, as for F5, so the key is consumed while it is
+            // still routing.
+            e.Handled = true;
             var dalraRaResult = await LaunchOrActivateDalraRaAsync();
             if (dalraRaResult.success)
             {
@@ -386,7 +389,6 @@ public partial class MainWindow : Window
                 AppJsDialogHandler.ShowAlert(this, "DalraRa 실행 실패", dalraRaResult.message);
             }
 
-            e.Handled = true;
             return;
         }
 
@@ -409,8 +411,8 @@ public partial class MainWindow : Window
 
         if (key == Key.F12)
         {
-            await OpenDeveloperToolsForActiveBrowserAsync();
             e.Handled = true;
+            await OpenDeveloperToolsForActiveBrowserAsync();
             return;
         }
 

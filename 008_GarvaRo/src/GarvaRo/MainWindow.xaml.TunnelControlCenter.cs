@@ -385,10 +385,15 @@ namespace GarvaRo
 
             try
             {
-                // The address is captured first so that a monitor restart or stop during the await
-                // does not change which address the result is reported against.
+                // The address is captured first; a result is dropped when the monitor was stopped
+                // or moved to another address during the await.
                 Uri probeUri = connectivityMonitorUri;
                 ConnectivityCheckResult connectivityResult = await CheckExternalInternetAsync(probeUri);
+                if (probeUri != connectivityMonitorUri)
+                {
+                    return;
+                }
+
                 await ApplyConnectivityMonitorResultAsync(probeUri, connectivityResult);
             }
             finally
@@ -920,7 +925,7 @@ namespace GarvaRo
             while (remainingSeconds >= 1)
             {
                 await ShowStartupOverlayAsync(
-                    BuildRetryCountdownDisplayMessage(totalSeconds, remainingSeconds),
+                    BuildRetryCountdownMessage(waitingMessage, totalSeconds, remainingSeconds),
                     $"{totalSeconds}초 후에 다시 확인합니다. ({attempt}/{retryCount})",
                     20,
                     true,

@@ -143,6 +143,21 @@ public sealed class DalraRaLaserHubTests : IAsyncLifetime
         Assert.True((await CallAsGarvaRoAsync("laserDis", null)).Success);
     }
 
+    [Fact]
+    public async Task A_framed_reply_split_across_reads_is_handed_on_whole_once_its_ETX_arrives()
+    {
+        var route = new LaserTransportRouteResolution("laser", "tcp", "laser_01", "marker");
+        using var session = await LaserTransportSession.ConnectTcpAsync(route, "127.0.0.1", ((IPEndPoint)marker.LocalEndpoint).Port, CancellationToken.None);
+        var laser = await AcceptMarkerAsync();
+        var replies = Channel.CreateUnbounded<string>();
+        _ = session.RunReceiveLoopAsync(reply => replies.Writer.TryWrite(reply), CancellationToken.None);
+
+        await WriteAsync(laser, "\u0002DS:OK");
+        await Task.Delay(200);
+        await WriteAsync(laser, "\u0003");
+        Assert.Equal("\u0002DS:OK\u0003", await replies.Reader.ReadAsync().AsTask().WaitAsync(Wait));
+    }
+
     private async Task<TcpClient> AcceptMarkerAsync()
     {
         var client = await marker.AcceptTcpClientAsync().WaitAsync(Wait);
