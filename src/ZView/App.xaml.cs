@@ -44,7 +44,7 @@ namespace ZView
                 return;
             }
 
-            this.interAppPipeHost = new InterAppWpfPipeHost(this, "zview", "ZView");
+            this.interAppPipeHost = new InterAppWpfPipeHost(this, RalmenixAppIds.ZView, "ZView");
             this.interAppPipeHost.Start();
             base.OnStartup(e);
             // Not awaited, so startup never waits on the announcement.
