@@ -5,7 +5,7 @@ using Ralmenix.Shared;
 namespace ZMessage
 {
     /// <summary>
-    /// App mantém a lógica global de exit e event handling.
+    /// Interaction logic for App.xaml
     /// </summary>
     public partial class App : Application
     {
@@ -30,7 +30,7 @@ namespace ZMessage
             if (!LicenseModuleAccess.EnsureAllowedOrShutdown(this, "zmessage", "ZMessage"))
                 return;
 
-            interAppPipeHost = new InterAppWpfPipeHost(this, "zmessage", "ZMessage");
+            interAppPipeHost = new InterAppWpfPipeHost(this, RalmenixAppIds.ZMessage, "ZMessage");
             interAppPipeHost.Start();
             
             base.OnStartup(e);
