@@ -169,7 +169,7 @@ internal sealed class NativeQrScanWindow : Window
             Child = previewCanvas
         };
 
-        var footer = new StackPanel
+        var header = new StackPanel
         {
             Margin = new Thickness(32, 28, 32, 0),
             Children =
@@ -189,10 +189,10 @@ internal sealed class NativeQrScanWindow : Window
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-        Grid.SetRow(footer, 0);
+        Grid.SetRow(header, 0);
         Grid.SetRow(previewFrame, 1);
 
-        layout.Children.Add(footer);
+        layout.Children.Add(header);
         layout.Children.Add(previewFrame);
 
         return layout;
@@ -378,8 +378,7 @@ internal sealed class NativeQrScanWindow : Window
             UpdatePreview(clonedFrame);
 
             var now = DateTime.UtcNow.Ticks;
-            var lastAttempt = Interlocked.Read(ref lastDecodeAttemptTicks);
-            if (now - lastAttempt < DecodeAttemptInterval.Ticks)
+            if (now - Interlocked.Read(ref lastDecodeAttemptTicks) < DecodeAttemptInterval.Ticks)
             {
                 return;
             }
