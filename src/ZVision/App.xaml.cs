@@ -46,7 +46,7 @@ public partial class App : Application
 
         // Runs before the pipe host starts. A missing or failing agent never stops startup.
         TryLaunchBundledDalraRaIfNeeded();
-        interAppPipeHost = new InterAppWpfPipeHost(this, "zvision", "ZVision");
+        interAppPipeHost = new InterAppWpfPipeHost(this, RalmenixAppIds.ZVision, "ZVision");
         interAppPipeHost.Start();
 
         base.OnStartup(e);

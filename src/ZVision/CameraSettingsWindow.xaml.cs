@@ -108,7 +108,7 @@ namespace ZVision
         {
             CameraSelectionOption selected = GetSelectedCameraOption();
             return new CameraConnectionSettings(
-                selected?.CameraType ?? "ip",
+                selected?.CameraType ?? ZVisionCameraSettingsService.IpCameraType,
                 selected?.DeviceId ?? string.Empty,
                 selected?.DeviceName ?? string.Empty,
                 selected?.DeviceSerialNumber ?? string.Empty,
@@ -121,7 +121,7 @@ namespace ZVision
         private void UpdateCameraInputState()
         {
             // The comparison ignores case, and a null selection counts as not an IP camera.
-            bool isIpCamera = string.Equals(GetSelectedCameraOption()?.CameraType, "ip", StringComparison.OrdinalIgnoreCase);
+            bool isIpCamera = string.Equals(GetSelectedCameraOption()?.CameraType, ZVisionCameraSettingsService.IpCameraType, StringComparison.OrdinalIgnoreCase);
             CameraIpTextBox.IsEnabled = isIpCamera;
             CameraPortTextBox.IsEnabled = isIpCamera;
             CameraIpTextBox.Opacity = isIpCamera ? 1 : 0.45;

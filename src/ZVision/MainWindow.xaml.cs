@@ -176,7 +176,7 @@ public partial class MainWindow : Window
 
         // Only a gigelink camera is stopped while settings are open. Other camera types keep
         // running.
-        if (activeCamera is not null && string.Equals(activeCamera.CameraType, "gigelink", StringComparison.OrdinalIgnoreCase))
+        if (activeCamera is not null && string.Equals(activeCamera.CameraType, ZVisionCameraSettingsService.GigelinkCameraType, StringComparison.OrdinalIgnoreCase))
         {
             cameraPausedForSettings = true;
             cameraReconnectTimer.Stop();
@@ -351,8 +351,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var currentPoint = e.GetPosition(ProductViewCanvas);
-        UpdateDrawingRoi(currentPoint);
+        UpdateDrawingRoi(e.GetPosition(ProductViewCanvas));
     }
 
     private void OnProductViewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -365,8 +364,7 @@ public partial class MainWindow : Window
         _isDrawingRoi = false;
         ProductViewCanvas.ReleaseMouseCapture();
 
-        var currentPoint = e.GetPosition(ProductViewCanvas);
-        UpdateDrawingRoi(currentPoint);
+        UpdateDrawingRoi(e.GetPosition(ProductViewCanvas));
     }
 
     private Point ClampProductViewPoint(Point point)
@@ -465,7 +463,7 @@ public partial class MainWindow : Window
             rectangle.Width / ProductViewCanvas.ActualWidth,
             rectangle.Height / ProductViewCanvas.ActualHeight);
         var json = JsonSerializer.Serialize(bounds);
-        localConfigStore!.SaveOwnedConfig("zvision", GetRoiBoundsConfigKey(roiNumber), json);
+        localConfigStore!.SaveOwnedConfig(RalmenixAppIds.ZVision, GetRoiBoundsConfigKey(roiNumber), json);
     }
 
     private void LoadSavedRoiBounds()
@@ -482,7 +480,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var json = localConfigStore.TryGetOwnedConfig("zvision", GetRoiBoundsConfigKey(roiNumber));
+        var json = localConfigStore.TryGetOwnedConfig(RalmenixAppIds.ZVision, GetRoiBoundsConfigKey(roiNumber));
         // A missing, blank, malformed or null entry leaves that ROI at its default position.
         if (string.IsNullOrWhiteSpace(json))
         {

@@ -251,8 +251,7 @@ public partial class ProfileSelectionWindow : Window
         ProfileTilePanel.Children.Clear();
         foreach (var profileOption in profileOptions)
         {
-            var tileButton = CreateProfileTile(profileOption);
-            ProfileTilePanel.Children.Add(tileButton);
+            ProfileTilePanel.Children.Add(CreateProfileTile(profileOption));
         }
 
         RefreshTileSelection();
@@ -412,9 +411,9 @@ public partial class ProfileSelectionWindow : Window
     {
         var profileCount = profileOptions.Count;
         var availableCount = profileOptions.Count(profile => profile.CanSelect);
-        // The limit of 3 is fixed in the text, and profileCount includes the default tile. For
+        // The limit is MaxTotalProfileCount, and profileCount includes the default tile. For
         // example, two stored profiles show "3/3".
-        ProfileLimitText.Text = $"{profileCount}/{3} · 사용 가능 {availableCount} · MES {profileStore.LoadActiveMesUuidCount()}";
+        ProfileLimitText.Text = $"{profileCount}/{ZVisionProfileStore.MaxTotalProfileCount} · 사용 가능 {availableCount} · MES {profileStore.LoadActiveMesUuidCount()}";
         CreateProfileButton.IsEnabled = profileStore.CanCreateProfile();
     }
 
@@ -422,12 +421,12 @@ public partial class ProfileSelectionWindow : Window
     /// The display name, not the ID, is passed in and normalized. For example, a name that
     /// normalizes to "line-a" gives "LI".
     /// </summary>
-    private static string BuildIconText(string profileId)
+    private static string BuildIconText(string displayName)
     {
-        var normalizedProfileId = ZVisionSettingsProfile.NormalizeProfileId(profileId);
-        return normalizedProfileId.Length <= 2
-            ? normalizedProfileId.ToUpperInvariant()
-            : normalizedProfileId[..2].ToUpperInvariant();
+        var normalizedName = ZVisionSettingsProfile.NormalizeProfileId(displayName);
+        return normalizedName.Length <= 2
+            ? normalizedName.ToUpperInvariant()
+            : normalizedName[..2].ToUpperInvariant();
     }
 
     private static string BuildProfileStateText(ProfileOption profileOption)

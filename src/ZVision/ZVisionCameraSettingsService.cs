@@ -38,7 +38,7 @@ internal sealed class ZVisionCameraSettingsService
         }
 
         var json = localConfigStore.TryGetOwnedConfig(
-            "zvision",
+            Ralmenix.Shared.RalmenixAppIds.ZVision,
             settingsProfile.BuildConfigKey(CameraSettingsConfigKey));
 
         if (string.IsNullOrWhiteSpace(json))
@@ -65,7 +65,7 @@ internal sealed class ZVisionCameraSettingsService
 
         var json = JsonSerializer.Serialize(settings);
         localConfigStore.SaveOwnedConfig(
-            "zvision",
+            Ralmenix.Shared.RalmenixAppIds.ZVision,
             settingsProfile.BuildConfigKey(CameraSettingsConfigKey),
             json);
     }
@@ -327,7 +327,7 @@ internal sealed class CameraSelectionOption
         string deviceModelName)
     {
         // The label falls back from model name, to device name, to device ID.
-        var modelName = string.IsNullOrWhiteSpace(deviceModelName)
+        var labelName = string.IsNullOrWhiteSpace(deviceModelName)
             ? (string.IsNullOrWhiteSpace(deviceName) ? deviceId : deviceName)
             : deviceModelName;
 
@@ -335,7 +335,7 @@ internal sealed class CameraSelectionOption
             ZVisionCameraSettingsService.GigelinkCameraType,
             deviceId,
             deviceName,
-            "Gigelink · " + modelName + " (저장됨, 현재 미검색)",
+            "Gigelink · " + labelName + " (저장됨, 현재 미검색)",
             deviceSerialNumber,
             deviceUserId,
             deviceModelName);

@@ -71,7 +71,7 @@ internal sealed class ZVisionGroupRelayDispatcher
             settingsProfile.Id,
             profileMesUuid,
             senderUuid,
-            "zvision",
+            RalmenixAppIds.ZVision,
             occurredAt,
             BuildTarget(sitecode, mapping),
             BuildResults(completedGroup));

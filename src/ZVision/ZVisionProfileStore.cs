@@ -12,7 +12,7 @@ namespace ZVision;
 internal sealed class ZVisionProfileStore
 {
     public const int MaxTotalProfileCount = 3;
-    private const string ActiveAppId = "zvision";
+    private const string ActiveAppId = RalmenixAppIds.ZVision;
     private const string ProfileListConfigKey = "profiles.list";
     private const string SelectedProfileConfigKey = "profiles.selected";
     private const string ProfileDisplayNamesConfigKey = "profiles.display_names";
