@@ -36,7 +36,7 @@ public partial class App : Application
 
         // Everything is set before MainWindow exists, because its Loaded handler reads AgentsClient.
         var deviceGuid = new LocalAppConfigStore().GetOrCreateUppercaseUuid("device_uuid");
-        _pipe = new InterAppNamedPipeService("sytavex", deviceGuid);
+        _pipe = new InterAppNamedPipeService(RalmenixAppIds.SytaVex, deviceGuid);
         var client = new SytaVexAgentsClient(_pipe);
         AgentsClient = client;
         WorksShutdownService = new GarvaRoShutdownService(_pipe);

@@ -112,9 +112,9 @@ internal sealed class GarvaRoShutdownService(InterAppNamedPipeService pipe)
         }
 
         var shutdownRequested = await pipe.TrySendAsync(
-            "garvaro",
+            RalmenixAppIds.GarvaRo,
             InterAppMessageTypes.AppShutdownRequest,
-            InterAppShutdownRequestPayload.Create("sytavex"),
+            InterAppShutdownRequestPayload.Create(RalmenixAppIds.SytaVex),
             cancellationToken);
 
         // Waits regardless of whether the send succeeded. A failed send only shows up in the
@@ -125,7 +125,7 @@ internal sealed class GarvaRoShutdownService(InterAppNamedPipeService pipe)
             return new GarvaRoShutdownResult(true, shutdownRequested, false, "GarvaRo 정상 종료를 완료했습니다.");
         }
 
-        // 남은 ProcessId만 SB-07 경로 검증을 통과한 경우에 한해 CloseMainWindow()를 시도한다.
+        // 남은 ProcessId만 경로 검증을 통과한 경우에 한해 CloseMainWindow()를 시도한다.
         foreach (var pid in remainingPids.ToArray())
         {
             cancellationToken.ThrowIfCancellationRequested();

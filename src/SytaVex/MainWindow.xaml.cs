@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         BaseNumberTextBox.Text = state.BaseNumber;
         // A saved sequence outside 1..9999 would not form a valid four-digit number, so it falls
         // back to "1".
-        SequenceTextBox.Text = state.NextSequence is >= 1 and <= 9999
+        SequenceTextBox.Text = state.NextSequence is >= 1 and <= SytaVexMarkingNumber.MaximumSequence
             ? state.NextSequence.ToString()
             : "1";
         ObjectNameTextBox.Text = string.IsNullOrWhiteSpace(state.ObjectName)
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
     {
         int sequence = startSequence;
         // Sequence runs 1..9999 and is always written with four digits, e.g. 7 becomes "0007".
-        while (sequence <= 9999)
+        while (sequence <= SytaVexMarkingNumber.MaximumSequence)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
             RefreshLocalHistory();
             // 9999 is the last four-digit sequence; after marking it the loop stops rather than
             // wrapping to 0001 or growing to five digits.
-            if (sequence > 9999)
+            if (sequence > SytaVexMarkingNumber.MaximumSequence)
             {
                 OperationStatusTextBlock.Text = "9999 마킹 완료 후 자동 정지했습니다.";
                 break;

@@ -62,9 +62,9 @@ internal sealed record SytaVexDataOperation(
         public Task<bool> TryReachAgentsAsync(CancellationToken cancellationToken)
         {
             return pipe.TrySendAsync(
-                "dalrara",
-                "app.prepare.request",
-                Ralmenix.Shared.InterAppPrepareRequestPayload.Create("sytavex"),
+                Ralmenix.Shared.RalmenixAppIds.DalraRa,
+                Ralmenix.Shared.InterAppMessageTypes.AppPrepareRequest,
+                Ralmenix.Shared.InterAppPrepareRequestPayload.Create(Ralmenix.Shared.RalmenixAppIds.SytaVex),
                 cancellationToken);
         }
 
@@ -117,8 +117,7 @@ internal sealed record SytaVexDataOperation(
             // A two-phase request has no timeout here. The caller receives both tasks and relies
             // on a reply, a failure, or CancelPendingData to finish them.
             PendingBridgeRequest pending = CreatePendingRequest("laserData", waitsForCompletion: true);
-            bool sent = await SendBridgeMessageAsync(pending.MessageId, "laserData", payloadJson, cancellationToken);
-            if (!sent)
+            if (!await SendBridgeMessageAsync(pending.MessageId, "laserData", payloadJson, cancellationToken))
             {
                 // When the message was never delivered, both phases are failed and the entry
                 // removed, so the returned operation is already finished.
@@ -143,7 +142,7 @@ internal sealed record SytaVexDataOperation(
 
         public void HandleMessage(Ralmenix.Shared.InterAppMessage message)
         {
-            if (!string.Equals(message.MessageType, "app.bridge.result", StringComparison.Ordinal) ||
+            if (!string.Equals(message.MessageType, Ralmenix.Shared.InterAppMessageTypes.AppBridgeResult, StringComparison.Ordinal) ||
                 string.IsNullOrWhiteSpace(message.ReplyToMessageId) ||
                 !pendingRequests.TryGetValue(message.ReplyToMessageId, out PendingBridgeRequest pending))
             {
@@ -272,18 +271,18 @@ internal sealed record SytaVexDataOperation(
         private Task<bool> SendBridgeMessageAsync(string messageId, string method, string payloadJson, CancellationToken cancellationToken)
         {
             var payload = Ralmenix.Shared.InterAppBridgeCallPayload.Create(
-                "sytavex",
+                Ralmenix.Shared.RalmenixAppIds.SytaVex,
                 "SytaVex",
                 "local://sytavex",
                 method,
                 payloadJson,
                 true);
             var message = new Ralmenix.Shared.InterAppMessage(
-                1,
+                Ralmenix.Shared.InterAppMessage.CurrentProtocolVersion,
                 messageId,
-                "sytavex",
-                "dalrara",
-                "app.bridge.call",
+                Ralmenix.Shared.RalmenixAppIds.SytaVex,
+                Ralmenix.Shared.RalmenixAppIds.DalraRa,
+                Ralmenix.Shared.InterAppMessageTypes.AppBridgeCall,
                 null,
                 Ralmenix.Shared.KstTime.NowIsoString(),
                 JsonSerializer.Serialize(payload, JsonOptions));

@@ -6,7 +6,7 @@ internal sealed class SytaVexMachineIdentifierStore
 {
     private const string ConfigKey = "laser_identifier";
     private const string DefaultValue = "A";
-    private const string AppId = "sytavex";
+    private const string AppId = RalmenixAppIds.SytaVex;
     private readonly LocalAppConfigStore localConfigStore = new();
 
     /// <summary>

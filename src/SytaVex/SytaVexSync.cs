@@ -230,7 +230,7 @@ internal sealed class SytaVexSyncService
 internal sealed class SytaVexSyncEndpointStore
 {
     private const string ConfigKey = "sync_endpoint";
-    private const string AppId = "sytavex";
+    private const string AppId = RalmenixAppIds.SytaVex;
     private readonly LocalAppConfigStore localConfigStore = new();
 
     /// <summary>
