@@ -35,13 +35,12 @@ using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 namespace DalraRa;
 
 /// <summary>
-/// DalraRa 運行平台
-/// 負責：
-/// 1. 讀取本機或雲端配置
-/// 2. 运行时按配置执行 TCP / WebSocket / COM / Modbus 功能角色
-/// 3. 处理扫码枪 / 二维码嫁接
-/// 4. 接收 UI 控制命令并推送运行状态反馈
-/// 5. app call、条码配置、打印路由、API 路由均在本程序内配置
+/// The DalraRa runtime platform. It:
+/// 1. reads the local or cloud configuration;
+/// 2. runs the TCP / WebSocket / COM / Modbus roles as configured;
+/// 3. handles barcode scanners and QR bridging;
+/// 4. takes UI control commands and pushes the runtime status back;
+/// 5. holds the configuration of app calls, barcodes, print routes and API routes.
 /// </summary>
 public partial class App : WpfApplication
 {
