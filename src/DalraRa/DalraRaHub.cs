@@ -29,18 +29,18 @@ internal sealed class DalraRaHub
         Trace.WriteLine($"[{category}] {systemMessage}");
     }
 
-    public void HandleMessage(InterAppMessage m)
+    public void HandleMessage(InterAppMessage message)
     {
-        switch (m.MessageType)
+        switch (message.MessageType)
         {
             case InterAppMessageTypes.AppStartup:
-                Log("PIPE", $"앱 시작 알림을 받았습니다. FROM={m.FromAppId}", string.Empty);
+                Log("PIPE", $"앱 시작 알림을 받았습니다. FROM={message.FromAppId}", string.Empty);
                 break;
             case InterAppMessageTypes.AppConsoleLog:
-                var line = m.DeserializePayload<InterAppConsoleLogPayload>();
-                if (line is not null)
+                var consoleLog = message.DeserializePayload<InterAppConsoleLogPayload>();
+                if (consoleLog is not null)
                 {
-                    Log("CONSOLE", $"[{line.SourceAppId}/{line.SourceTag}] {line.Level} {line.Message} SOURCE={line.Source}:{line.Line}", string.Empty);
+                    Log("CONSOLE", $"[{consoleLog.SourceAppId}/{consoleLog.SourceTag}] {consoleLog.Level} {consoleLog.Message} SOURCE={consoleLog.Source}:{consoleLog.Line}", string.Empty);
                 }
 
                 break;
@@ -49,17 +49,17 @@ internal sealed class DalraRaHub
                     store.TryGetConfig("site_server_url"),
                     store.TryGetConfig("web_mode"),
                     store.TryGetConfig("is_developer_device") == "1");
-                _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppPrepareResult, InterAppPrepareResultPayload.Create(RalmenixAppIds.DalraRa, true, "DalraRa 준비가 완료되었습니다.", context), m.MessageId);
+                _ = SendAsync(message.FromAppId, InterAppMessageTypes.AppPrepareResult, InterAppPrepareResultPayload.Create(RalmenixAppIds.DalraRa, true, "DalraRa 준비가 완료되었습니다.", context), message.MessageId);
                 break;
             case InterAppMessageTypes.AppBridgeCall:
                 InterAppBridgeCallPayload? call;
                 try
                 {
-                    call = m.DeserializePayload<InterAppBridgeCallPayload>();
+                    call = message.DeserializePayload<InterAppBridgeCallPayload>();
                 }
                 catch (JsonException exception)
                 {
-                    Log("PIPE", $"bridge 호출 payload를 해석하지 못했습니다. FROM={m.FromAppId}, MESSAGE={exception.Message}", string.Empty);
+                    Log("PIPE", $"bridge 호출 payload를 해석하지 못했습니다. FROM={message.FromAppId}, MESSAGE={exception.Message}", string.Empty);
                     break;
                 }
 
@@ -72,18 +72,18 @@ internal sealed class DalraRaHub
                 var method = call.Method ?? string.Empty;
                 if (method == "barcodePrint")
                 {
-                    HandleBarcodePrint(m, call);
+                    HandleBarcodePrint(message, call);
                 }
                 else if (method is "laserConn" or "laserData" or "laserDis" or "laserForceDis" or "laserRuntimeContext" ||
                     method.StartsWith("autonicsLaser", StringComparison.Ordinal))
                 {
                     // The laser methods of SytaVex and GarvaRo go to the laser hub, made at the first of them.
-                    _ = LazyInitializer.EnsureInitialized(ref laserHub, () => new DalraRaLaserHub(store, deviceUuid, send)).HandleBridgeCallAsync(m, call);
+                    _ = LazyInitializer.EnsureInitialized(ref laserHub, () => new DalraRaLaserHub(store, deviceUuid, send)).HandleBridgeCallAsync(message, call);
                 }
                 else
                 {
                     // Every other method fails back to its caller, so the page's <method>Result still fires.
-                    _ = SendAsync(m.FromAppId, InterAppMessageTypes.AppBridgeResult, InterAppBridgeResultPayload.Create(method, false, $"DalraRa에서 처리하지 않는 메서드입니다. METHOD={method}", "METHOD_NOT_SUPPORTED", string.Empty), m.MessageId);
+                    _ = SendAsync(message.FromAppId, InterAppMessageTypes.AppBridgeResult, InterAppBridgeResultPayload.Create(method, false, $"DalraRa에서 처리하지 않는 메서드입니다. METHOD={method}", "METHOD_NOT_SUPPORTED", string.Empty), message.MessageId);
                 }
 
                 break;

@@ -32,11 +32,11 @@ internal static class DalraRaLaserCommandBuilder
         }
 
         // Values are joined unescaped, so a colon inside a value or name shifts every later token.
-        string commStr = string.Join(':', tokens);
+        string commandText = string.Join(':', tokens);
         return new LaserDsCommandBuildResult(
-            commStr,
-            Stx + commStr + Etx,
-            "<STX>" + commStr + "<ETX>",
+            commandText,
+            Stx + commandText + Etx,
+            "<STX>" + commandText + "<ETX>",
             bindings.ToArray());
     }
 }

@@ -271,8 +271,7 @@ internal sealed class DalraRaLaserControlOwnership
     /// </summary>
     private static string BuildInUseErrorCode(string ownerAppId)
     {
-        var normalized = ownerAppId.Replace('-', '_').ToUpperInvariant();
-        return $"LASER_IN_USE_BY_{normalized}";
+        return $"LASER_IN_USE_BY_{ownerAppId.Replace('-', '_').ToUpperInvariant()}";
     }
 
     private void ClearPendingState()

@@ -168,8 +168,7 @@ namespace DalraRa
             // otherwise reject it as a format error.
             if (body.Length >= 2 && (body[0] & 0x80) != 0)
             {
-                var exception = body[1];
-                throw new InvalidOperationException($"Modbus 예외 응답을 수신했습니다. FUNCTION={body[0]:X2}, EXCEPTION={exception:X2}");
+                throw new InvalidOperationException($"Modbus 예외 응답을 수신했습니다. FUNCTION={body[0]:X2}, EXCEPTION={body[1]:X2}");
             }
             if (body.Length < 3 || body[0] != functionCode)
                 throw new InvalidOperationException("Modbus 응답 형식이 유효하지 않습니다.");

@@ -87,11 +87,11 @@ internal sealed class DalraRaVisionRelayBridge : IDisposable
         // Only group results sent from zvision to dalrara are relayed; app ids compare
         // case-insensitively, the message type exactly.
         if (isDisposed != 0
-            || !string.Equals(e.Message.FromAppId, "zvision", StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(e.Message.ToAppId, "dalrara", StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(e.Message.FromAppId, RalmenixAppIds.ZVision, StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(e.Message.ToAppId, RalmenixAppIds.DalraRa, StringComparison.OrdinalIgnoreCase)
             || !string.Equals(
                 e.Message.MessageType,
-                "app.vision.group.result",
+                InterAppMessageTypes.VisionGroupResult,
                 StringComparison.Ordinal))
         {
             return;
@@ -132,7 +132,7 @@ internal sealed class DalraRaVisionRelayBridge : IDisposable
 
         try
         {
-            var endpoint = RelayEndpointCatalog.BuildHttpUri(new Uri(setting.WebSocketUrl), "/api/relay/send/");
+            var endpoint = RelayEndpointCatalog.BuildHttpUri(new Uri(setting.WebSocketUrl), ApiRouteCatalog.RelaySendPath);
             // Validation has already passed, so payload and its Target are non-null here.
             string requestJson = JsonSerializer.Serialize(BuildRelayRequest(payload!), RelayJsonOptions);
             using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
@@ -228,7 +228,7 @@ internal sealed class DalraRaVisionRelayBridge : IDisposable
             NormalizePositiveIndex(target.FacilityIdx));
 
         var relayPayload = new DalraRaVisionRelayEventPayload(
-            "zvision",
+            RalmenixAppIds.ZVision,
             payload.GroupId,
             payload.GroupNumber,
             payload.ProfileId,

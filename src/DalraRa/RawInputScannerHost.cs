@@ -475,14 +475,12 @@ internal static class ScannerPreviewRenderer
 {
     public static ImageSource CreateQrImage(string content, int size)
     {
-        var matrix = SimpleQrCodeEncoder.EncodeText(content);
-        return CreateQrImageFromMatrix(matrix, size);
+        return CreateQrImageFromMatrix(SimpleQrCodeEncoder.EncodeText(content), size);
     }
 
     public static ImageSource CreateCode93Image(string content, int width, int height)
     {
-        var segments = SimpleCode93Encoder.Encode(content);
-        return CreateBarcodeImageFromSegments(segments, width, height);
+        return CreateBarcodeImageFromSegments(SimpleCode93Encoder.Encode(content), width, height);
     }
 
     private static ImageSource CreateQrImageFromMatrix(bool[,] matrix, int size)
@@ -525,11 +523,11 @@ internal static class ScannerPreviewRenderer
         foreach (var segment in segments)
             totalUnits += segment.WidthUnits;
 
-        const int marginX = 20;
-        const int marginY = 20;
+        const int leftMargin = 20;
+        const int rightMargin = 20;
         const int topPadding = 6;
         const int bottomPadding = 10;
-        var drawableWidth = Math.Max(1, width - marginX - marginY);
+        var drawableWidth = Math.Max(1, width - leftMargin - rightMargin);
         var barHeight = Math.Max(20, height - topPadding - bottomPadding);
         // Bar widths are fractional pixels so the whole pattern fits the drawable width; with 200
         // pixels and 100 units each unit is 2 pixels.
@@ -539,7 +537,7 @@ internal static class ScannerPreviewRenderer
         using (var dc = visual.RenderOpen())
         {
             dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));
-            var x = (double)marginX;
+            var x = (double)leftMargin;
             foreach (var segment in segments)
             {
                 // Each segment is at least one pixel wide so narrow bars stay visible even when a

@@ -10,13 +10,12 @@ internal static class RelayEndpointCatalog
     {
         var normalizedBase = NormalizeBaseUri(relayBaseUri, toWebSocketScheme: true);
         // The leading slash makes this path replace any base path rather than append to it.
-        return new Uri(normalizedBase, "/relay/client");
+        return new Uri(normalizedBase, ApiRouteCatalog.ClientRelayRoot);
     }
 
     public static Uri BuildHttpUri(Uri relayBaseUri, string relativePath)
     {
-        var normalizedBase = NormalizeBaseUri(relayBaseUri, toWebSocketScheme: false);
-        return new Uri(normalizedBase, relativePath);
+        return new Uri(NormalizeBaseUri(relayBaseUri, toWebSocketScheme: false), relativePath);
     }
 
     private static Uri NormalizeBaseUri(Uri? relayBaseUri, bool toWebSocketScheme)
