@@ -40,14 +40,14 @@ namespace LordaDor
             IsForceUpdateMode = e.Args.Any(argument => string.Equals(argument, ForceUpdateArgument, StringComparison.OrdinalIgnoreCase));
             (LocalDeviceGuid, ClientUserAgent, StartupSyncLogMessage) = ResolveClientIdentity(localAppConfigStore, ClientVersion);
 
-            InterAppPipe = new InterAppNamedPipeService("lordador", LocalDeviceGuid);
+            InterAppPipe = new InterAppNamedPipeService(RalmenixAppIds.LordaDor, LocalDeviceGuid);
             InterAppPipe.MessageReceived += InterAppPipe_MessageReceived;
             InterAppPipe.Start();
 
             base.OnStartup(e);
 
             // Fire-and-forget. A false or failed send is ignored.
-            _ = TrySendToAgentsAsync("app.startup", InterAppStartupPayload.Create("lordador"));
+            _ = TrySendToAgentsAsync(InterAppMessageTypes.AppStartup, InterAppStartupPayload.Create(RalmenixAppIds.LordaDor));
         }
 
         protected override void OnExit(ExitEventArgs e)
@@ -145,7 +145,7 @@ namespace LordaDor
                 return false;
             }
 
-            return await InterAppPipe.TrySendAsync("dalrara", messageType, payload);
+            return await InterAppPipe.TrySendAsync(RalmenixAppIds.DalraRa, messageType, payload);
         }
 
         private static (string DeviceGuid, string ClientUserAgent, string StartupLogMessage) ResolveClientIdentity(

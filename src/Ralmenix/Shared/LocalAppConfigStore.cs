@@ -464,7 +464,6 @@ internal sealed class LocalAppConfigStore
     {
         var normalizedSitecode = (sitecode ?? string.Empty).Trim();
         var rows = siteValues.ToArray();
-        var deletedRowCount = 0;
         ExecuteWithRetry(() =>
         {
             using var connection = OpenConnection();
@@ -476,7 +475,7 @@ internal sealed class LocalAppConfigStore
                 WHERE sitecode COLLATE NOCASE = $sitecode;
                 """;
             deleteCommand.Parameters.AddWithValue("$sitecode", normalizedSitecode);
-            deletedRowCount = deleteCommand.ExecuteNonQuery();
+            deleteCommand.ExecuteNonQuery();
 
             foreach (var row in rows)
             {
@@ -523,7 +522,6 @@ internal sealed class LocalAppConfigStore
     {
         var normalizedSitecode = (sitecode ?? string.Empty).Trim();
         var rows = fieldAliases.ToArray();
-        var deletedRowCount = 0;
         ExecuteWithRetry(() =>
         {
             using var connection = OpenConnection();
@@ -535,7 +533,7 @@ internal sealed class LocalAppConfigStore
                 WHERE sitecode COLLATE NOCASE = $sitecode;
                 """;
             deleteCommand.Parameters.AddWithValue("$sitecode", normalizedSitecode);
-            deletedRowCount = deleteCommand.ExecuteNonQuery();
+            deleteCommand.ExecuteNonQuery();
 
             foreach (var row in rows)
             {
@@ -1170,7 +1168,7 @@ internal sealed class LocalAppConfigStore
                 entries.Add(new LocalWebSocketClientEntry(
                     featureId,
                     GetDictionaryValue(parameters, "client_key", $"WS_{entries.Count + 1:00}"),
-                    GetDictionaryValue(parameters, "owner_app", "dalrara"),
+                    GetDictionaryValue(parameters, "owner_app", RalmenixAppIds.DalraRa),
                     GetDictionaryValue(parameters, "mes_uuid", string.Empty),
                     GetDictionaryValue(parameters, "websocket_url", string.Empty),
                     IsTruthyValue(GetDictionaryValue(parameters, "service_auto_start", string.Empty)),
@@ -1782,7 +1780,7 @@ internal sealed class LocalAppConfigStore
     private static bool IsRetryableLock(SqliteException ex)
     {
         // These are SQLite's primary result codes for SQLITE_BUSY (5) and SQLITE_LOCKED (6).
-        return ex.SqliteErrorCode is 5 or 6;
+        return ex.SqliteErrorCode is raw.SQLITE_BUSY or raw.SQLITE_LOCKED;
     }
 
     private static string GetDictionaryValue(IReadOnlyDictionary<string, string> values, string key, string fallbackValue)
