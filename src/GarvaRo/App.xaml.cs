@@ -173,8 +173,8 @@ public partial class App : Application
 
         // Trailing separators are trimmed so that "C:\App\" and "C:\App" map to the same mutex.
         // The lock is per install folder, so copies in different folders can run side by side.
-        var redirectedRootPath = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var mutexName = BuildSingleInstanceMutexName(redirectedRootPath);
+        var baseDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var mutexName = BuildSingleInstanceMutexName(baseDirectory);
         // The mutex is requested with initial ownership, but createdNew is false when another
         // process already holds this name, so only the first instance proceeds. The handle is kept
         // either way, so OnExit always has something to release.
@@ -187,8 +187,8 @@ public partial class App : Application
         // The path is upper-cased before hashing, so the match ignores case. Hex SHA-256 always
         // gives 64 characters with no backslash, which keeps the name valid after the Local\
         // prefix. Local\ limits the lock to the current session.
-        var normalizedPath = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(baseDirectory.ToUpperInvariant())));
-        return $@"Local\Ralmenix.GarvaRo.{normalizedPath}";
+        var pathHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(baseDirectory.ToUpperInvariant())));
+        return $@"Local\Ralmenix.GarvaRo.{pathHash}";
     }
 
     internal static bool EnsureBrowserRuntimeInitialized()
@@ -277,7 +277,7 @@ public partial class App : Application
             return false;
         }
 
-        return await InterAppPipe.TrySendAsync("dalrara", messageType, payload);
+        return await InterAppPipe.TrySendAsync(RalmenixAppIds.DalraRa, messageType, payload);
     }
 
     internal static async Task<bool> TrySendToDalraRaAsync(string messageType, object? payload = null)
@@ -287,7 +287,7 @@ public partial class App : Application
             return false;
         }
 
-        return await InterAppPipe.TrySendAsync("dalrara", messageType, payload);
+        return await InterAppPipe.TrySendAsync(RalmenixAppIds.DalraRa, messageType, payload);
     }
 
     internal static async Task<bool> EnsureInterAppPipeInitializedAsync(TimeSpan timeout, CancellationToken cancellationToken)
@@ -351,7 +351,7 @@ public partial class App : Application
             return;
         }
 
-        InterAppPipe = new InterAppNamedPipeService("garvaro", LocalDeviceGuid);
+        InterAppPipe = new InterAppNamedPipeService(RalmenixAppIds.GarvaRo, LocalDeviceGuid);
         InterAppPipe.MessageReceived += InterAppPipe_MessageReceived;
         InterAppPipe.Start();
     }
@@ -529,13 +529,13 @@ public partial class App : Application
         }
 
         startupAnnouncementSent = await TrySendToAgentsAsync(
-            "app.startup",
-            InterAppStartupPayload.Create("garvaro"));
+            InterAppMessageTypes.AppStartup,
+            InterAppStartupPayload.Create(RalmenixAppIds.GarvaRo));
     }
 
     private static void InterAppPipe_MessageReceived(object? sender, InterAppMessageReceivedEventArgs e)
     {
-        if (string.Equals(e.Message.MessageType, "app.scanner.input", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.ScannerInput, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppScannerInputPayload>();
             if (payload != null)
@@ -558,7 +558,7 @@ public partial class App : Application
             return;
         }
 
-        if (string.Equals(e.Message.MessageType, "app.nfc.input", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.NfcInput, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppNfcInputPayload>();
             if (payload != null)
@@ -579,7 +579,7 @@ public partial class App : Application
             return;
         }
 
-        if (string.Equals(e.Message.MessageType, "app.laser.input", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.LaserInput, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppLaserInputPayload>();
             if (payload != null)
@@ -600,7 +600,7 @@ public partial class App : Application
             return;
         }
 
-        if (string.Equals(e.Message.MessageType, "app.bridge.result", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.AppBridgeResult, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppBridgeResultPayload>();
             if (payload != null)
@@ -621,7 +621,7 @@ public partial class App : Application
             return;
         }
 
-        if (string.Equals(e.Message.MessageType, "app.prepare.result", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.AppPrepareResult, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppPrepareResultPayload>();
             if (payload != null)
@@ -640,7 +640,7 @@ public partial class App : Application
             return;
         }
 
-        if (string.Equals(e.Message.MessageType, "app.environment.reloaded", StringComparison.Ordinal))
+        if (string.Equals(e.Message.MessageType, InterAppMessageTypes.AppEnvironmentReloaded, StringComparison.Ordinal))
         {
             var payload = e.Message.DeserializePayload<InterAppEnvironmentReloadedPayload>();
             if (payload != null)
@@ -658,7 +658,7 @@ public partial class App : Application
         }
 
         // Any message type not handled above ends here without effect.
-        if (!string.Equals(e.Message.MessageType, "app.shutdown.request", StringComparison.Ordinal))
+        if (!string.Equals(e.Message.MessageType, InterAppMessageTypes.AppShutdownRequest, StringComparison.Ordinal))
         {
             return;
         }
@@ -666,20 +666,20 @@ public partial class App : Application
         // Shutdown is accepted only from lordador or sytavex, compared case-insensitively. Any
         // other sender is ignored silently.
         var allowShutdown =
-            string.Equals(e.Message.FromAppId, "lordador", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(e.Message.FromAppId, "sytavex", StringComparison.OrdinalIgnoreCase);
+            string.Equals(e.Message.FromAppId, RalmenixAppIds.LordaDor, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(e.Message.FromAppId, RalmenixAppIds.SytaVex, StringComparison.OrdinalIgnoreCase);
         if (!allowShutdown)
         {
             return;
         }
 
-        if (string.Equals(e.Message.FromAppId, "sytavex", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(e.Message.FromAppId, RalmenixAppIds.SytaVex, StringComparison.OrdinalIgnoreCase))
         {
             // A request from sytavex must also carry a payload naming sytavex as the requester. A
             // request from lordador needs no payload.
             var payload = e.Message.DeserializePayload<InterAppShutdownRequestPayload>();
             if (payload == null
-                || !string.Equals(payload.RequestedByAppId, "sytavex", StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(payload.RequestedByAppId, RalmenixAppIds.SytaVex, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

@@ -577,7 +577,7 @@ internal sealed class CredentialStore
                     """;
                 alterCommand.ExecuteNonQuery();
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 1 && ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase))
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SqliteRaw.SQLITE_ERROR && ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase))
             {
             }
 
@@ -618,12 +618,12 @@ internal sealed class CredentialStore
 
         // Clears any saved_credentials_v2 left by an earlier run that stopped partway, so the
         // CREATE TABLE below does not fail.
-        using var createV2Command = connection.CreateCommand();
-        createV2Command.CommandText =
+        using var dropV2Command = connection.CreateCommand();
+        dropV2Command.CommandText =
             """
             DROP TABLE IF EXISTS saved_credentials_v2;
             """;
-        createV2Command.ExecuteNonQuery();
+        dropV2Command.ExecuteNonQuery();
 
         using var createTableCommand = connection.CreateCommand();
         createTableCommand.CommandText =
@@ -958,7 +958,7 @@ internal sealed class CredentialStore
     /// </summary>
     private static bool IsRetryableLock(SqliteException ex)
     {
-        return ex.SqliteErrorCode == 5 || ex.SqliteErrorCode == 6;
+        return ex.SqliteErrorCode == SqliteRaw.SQLITE_BUSY || ex.SqliteErrorCode == SqliteRaw.SQLITE_LOCKED;
     }
 }
 
