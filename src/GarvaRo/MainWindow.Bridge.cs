@@ -53,8 +53,8 @@ public partial class MainWindow
         }
 
         var sent = await App.TrySendToDalraRaAsync(
-            "app.bridge.call",
-            InterAppBridgeCallPayload.Create("garvaro", sourceTag, await GetBrowserAddressAsync(targetBrowser), method, payloadJson, DefinedAppBridgeMethods.Contains(method)));
+            InterAppMessageTypes.AppBridgeCall,
+            InterAppBridgeCallPayload.Create(RalmenixAppIds.GarvaRo, sourceTag, await GetBrowserAddressAsync(targetBrowser), method, payloadJson, DefinedAppBridgeMethods.Contains(method)));
         if (!sent)
         {
             AppendOperationalLog("WARNING", $"[{sourceTag}] DalraRa에 브리지 호출을 전달하지 못했습니다. METHOD={method}", Brushes.Goldenrod);
@@ -204,6 +204,6 @@ public partial class MainWindow
 
     private Task SendConsoleLogToAgentsAsync(InterAppConsoleLogPayload payload)
     {
-        return App.TrySendToDalraRaAsync("app.console.log", payload);
+        return App.TrySendToDalraRaAsync(InterAppMessageTypes.AppConsoleLog, payload);
     }
 }

@@ -355,7 +355,7 @@ public partial class MainWindow
     private PopupChromeState CreatePopupChromeState(WebViewBrowser popupBrowserControl)
     {
         var navigationButtonStyle = (Style)FindResource("NavigationIconButtonStyle");
-        var addressBar = new Border
+        var navigationBar = new Border
         {
             Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#ECEFF4")),
             BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D8DEE9")),
@@ -438,7 +438,7 @@ public partial class MainWindow
         toolbar.Children.Add(reloadButton);
         toolbar.Children.Add(homeButton);
         toolbar.Children.Add(addressContainer);
-        addressBar.Child = toolbar;
+        navigationBar.Child = toolbar;
 
         backButton.Click += (_, _) =>
         {
@@ -508,13 +508,13 @@ public partial class MainWindow
         };
 
         var layoutRoot = new DockPanel();
-        DockPanel.SetDock(addressBar, Dock.Top);
-        layoutRoot.Children.Add(addressBar);
+        DockPanel.SetDock(navigationBar, Dock.Top);
+        layoutRoot.Children.Add(navigationBar);
         // The browser is added last without a dock, so it fills the space left under the top
-        // address bar.
+        // navigation bar.
         layoutRoot.Children.Add(popupBrowserControl);
 
-        return new PopupChromeState(layoutRoot, addressBar, backButton, forwardButton, reloadButton, homeButton, urlTextBox);
+        return new PopupChromeState(layoutRoot, navigationBar, backButton, forwardButton, reloadButton, homeButton, urlTextBox);
     }
 
     private async Task<bool> StartDirectPrintAsync(WebViewBrowser sourceBrowser, string sourceTag)

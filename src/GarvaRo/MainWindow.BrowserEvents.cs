@@ -439,9 +439,9 @@ public partial class MainWindow
 
     private void WireBrowserEvents(WebViewBrowser targetBrowser, string sourceTag)
     {
-        targetBrowser.ConsoleMessage += (_, e) => Browser_ConsoleMessage(_, e, sourceTag);
-        targetBrowser.LoadingStateChanged += async (_, e) => await Browser_LoadingStateChanged(_, e, sourceTag);
-        targetBrowser.JavascriptMessageReceived += async (_, e) => await Browser_JavascriptMessageReceived(_, e, sourceTag);
+        targetBrowser.ConsoleMessage += (sender, e) => Browser_ConsoleMessage(sender, e, sourceTag);
+        targetBrowser.LoadingStateChanged += async (sender, e) => await Browser_LoadingStateChanged(sender, e, sourceTag);
+        targetBrowser.JavascriptMessageReceived += async (sender, e) => await Browser_JavascriptMessageReceived(sender, e, sourceTag);
         targetBrowser.TitleChanged += Browser_TitleChanged;
         targetBrowser.PreviewKeyDown += Browser_PreviewKeyDown;
 
@@ -803,7 +803,7 @@ public partial class MainWindow
         {
             _ = SendConsoleLogToAgentsAsync(
                 InterAppConsoleLogPayload.Create(
-                    "garvaro",
+                    RalmenixAppIds.GarvaRo,
                     sourceTag,
                     e.Level == LogSeverity.Fatal ? "ERROR" : level,
                     e.Message,
@@ -950,13 +950,13 @@ public partial class MainWindow
     /// </summary>
     private void StopBrowserFinding(bool clearSelection)
     {
-        foreach (var browser in GetOpenMainBrowsers())
+        foreach (var openBrowser in GetOpenMainBrowsers())
         {
-            if (!browser.IsDisposed)
+            if (!openBrowser.IsDisposed)
             {
                 try
                 {
-                    var browserHost = browser.GetBrowserHost();
+                    var browserHost = openBrowser.GetBrowserHost();
                     if (browserHost is null || browserHost.IsDisposed)
                     {
                         continue;

@@ -253,11 +253,11 @@ namespace GarvaRo
                 return;
             }
 
-            AppendLog("INFO", $"최종 접속 사이트 점검을 다시 시도합니다. 대상={startupServerUri}, 대기={FinalStartupSiteCheckRetryDelay.TotalMinutes:0}분, 재시도={5}회", Brushes.LightSkyBlue, false);
+            AppendLog("INFO", $"최종 접속 사이트 점검을 다시 시도합니다. 대상={startupServerUri}, 대기={FinalStartupSiteCheckRetryDelay.TotalMinutes:0}분, 재시도={FinalStartupSiteCheckRetryCount}회", Brushes.LightSkyBlue, false);
             AppendLog("INFO", $"현재 설정 기준 site_server_url={preparedSiteServerUrl}, 화면 모드={GetConfiguredWebMode()}, resolved_startup={ResolveDefaultStartupAddress()}", Brushes.LightSkyBlue, false);
             ConnectivityStartupCheckResult startupServerCheckResult = await CheckServerConnectivityWithRetryAsync(
                 startupServerUri,
-                5,
+                FinalStartupSiteCheckRetryCount,
                 FinalStartupSiteCheckRetryDelay,
                 "최종 접속 사이트 연결을 다시 확인합니다.",
                 "최종 접속 사이트 응답을 기다리고 있습니다.",
@@ -279,7 +279,7 @@ namespace GarvaRo
 
                 ConnectivityStartupCheckResult httpStartupServerCheckResult = await CheckServerConnectivityWithRetryAsync(
                     httpFallbackStartupServerUri,
-                    5,
+                    FinalStartupSiteCheckRetryCount,
                     FinalStartupSiteCheckRetryDelay,
                     "HTTP 접속 사이트 연결을 다시 확인합니다.",
                     "HTTP 접속 사이트 응답을 기다리고 있습니다.",
@@ -611,9 +611,8 @@ namespace GarvaRo
                 for (int index = 0; index < actualCount; index++)
                 {
                     RawInputDeviceListEntry deviceEntry = deviceList[index];
-                    // Only entries of raw input type 1 are counted; mice and other HID devices are
-                    // skipped.
-                    if (deviceEntry.DeviceType != 1u)
+                    // Only keyboard entries are counted; mice and other HID devices are skipped.
+                    if (deviceEntry.DeviceType != RawInputKeyboardDeviceType)
                     {
                         continue;
                     }
@@ -743,9 +742,8 @@ namespace GarvaRo
         private string BuildConnectivityFailureMessage(Uri startupServerUri, ConnectivityCheckResult result)
         {
             string siteServerUrl = ResolvePreparedStartupSiteServerUrl();
-            string webMode = preparedWebMode;
             string reason = BuildConnectivityResultReason(result);
-            return $"서버 연결을 확인하지 못했습니다. address={startupServerUri}, reason={reason}, site_server_url={siteServerUrl}, 화면 모드={webMode}";
+            return $"서버 연결을 확인하지 못했습니다. address={startupServerUri}, reason={reason}, site_server_url={siteServerUrl}, 화면 모드={preparedWebMode}";
         }
 
         private static string BuildConnectivityResultReason(ConnectivityCheckResult result)

@@ -125,7 +125,7 @@ public partial class MainWindow
             {
                 if (await App.EnsureInterAppPipeInitializedAsync(deadline - KstTime.Now, cancellationToken) && App.InterAppPipe is { } pipe)
                 {
-                    var message = InterAppMessage.Create("garvaro", "dalrara", "app.prepare.request", JsonSerializer.Serialize(InterAppPrepareRequestPayload.Create("garvaro")));
+                    var message = InterAppMessage.Create(RalmenixAppIds.GarvaRo, RalmenixAppIds.DalraRa, InterAppMessageTypes.AppPrepareRequest, JsonSerializer.Serialize(InterAppPrepareRequestPayload.Create(RalmenixAppIds.GarvaRo)));
                     pendingAgentsPrepareRequestMessageId = message.MessageId;
                     agentsPrepareCompletionSource = completionSource;
                     sent = await pipe.TrySendAsync(message, cancellationToken);
@@ -139,14 +139,14 @@ public partial class MainWindow
 
             if (!sent)
             {
-                return InterAppPrepareResultPayload.Create("dalrara", false, "DalraRa에 준비 요청을 전달하지 못했습니다.");
+                return InterAppPrepareResultPayload.Create(RalmenixAppIds.DalraRa, false, "DalraRa에 준비 요청을 전달하지 못했습니다.");
             }
 
             var completedTask = await Task.WhenAny(completionSource.Task, Task.Delay(AgentsPrepareResponseTimeout, cancellationToken));
             cancellationToken.ThrowIfCancellationRequested();
             return completedTask == completionSource.Task
                 ? completionSource.Task.Result
-                : InterAppPrepareResultPayload.Create("dalrara", false, "DalraRa 준비 응답을 받지 못했습니다.");
+                : InterAppPrepareResultPayload.Create(RalmenixAppIds.DalraRa, false, "DalraRa 준비 응답을 받지 못했습니다.");
         }
         catch (OperationCanceledException)
         {

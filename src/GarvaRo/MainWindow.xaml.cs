@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using GarvaRo.Browser;
-using WebView2Browser = GarvaRo.Browser.WebViewBrowser;
 using Ralmenix.Shared;
 
 namespace GarvaRo;
@@ -76,9 +75,9 @@ public partial class MainWindow : Window
     private const string LaserDisBridgeMethodName = "laserDis";
     private const string SetSettingBridgeMethodName = "setSetting";
     private const string GetClientUuidBridgeMethodName = "getClientUuid";
-    private WebView2Browser browser;
+    private WebViewBrowser browser;
     private MainBrowserWorkspace mainBrowserWorkspace;
-    private WebView2Browser? qrScanSourceBrowser;
+    private WebViewBrowser? qrScanSourceBrowser;
     private readonly CredentialStore credentialStore;
     private CancellationTokenSource? optionalUpdateBannerCancellationTokenSource;
     private WindowsPublishedUpdateItem? currentOptionalUpdateItem;
@@ -347,7 +346,7 @@ public partial class MainWindow : Window
         }
 
         credentialStore.SaveOwnedAppConfig(
-            "garvaro",
+            RalmenixAppIds.GarvaRo,
             key,
             value ?? string.Empty);
     }
@@ -355,7 +354,7 @@ public partial class MainWindow : Window
     private string? TryGetWorksShellConfig(string key, string? legacyAppInstanceKey = null)
     {
         var ownedValue = credentialStore.TryGetOwnedAppConfig(
-            "garvaro",
+            RalmenixAppIds.GarvaRo,
             key);
         // An owned value wins. The legacy key is read only when the owned value is empty and a
         // legacy key was passed.
